@@ -1,0 +1,9 @@
+using System.Windows;
+
+namespace PstSplit
+{
+    public partial class App : Application
+    {
+
+    }
+}

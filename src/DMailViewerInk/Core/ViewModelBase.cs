@@ -1,0 +1,6 @@
+namespace PstSplit.Core
+{
+    public class ViewModelBase: ObservableObject
+    {
+    }
+}
