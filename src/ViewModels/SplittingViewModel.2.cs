@@ -14,8 +14,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
 using Aspose.Cells;
-using Aspose.Email.Clients.Pop3;
-using Aspose.Email.Mail;
 using Microsoft.Data.Sqlite;
 using Microsoft.Win32;
 using PstSplit.Core;

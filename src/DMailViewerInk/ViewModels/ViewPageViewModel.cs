@@ -1,7 +1,6 @@
 using Microsoft.Win32;
 using PDF_Split_and_Merge.Models;
 using PstSplit.loggers;
-using PstSplit.Models;
 using PstSplit.ToolDetails;
 using System;
 using System.Collections.Generic;

@@ -8,11 +8,9 @@ using System.Linq;
 using System.Runtime;
 using System.Windows;
 using System.Windows.Input;
-using Json_Utility;
 using PstSplit.Core;
 using PstSplit.loggers;
 using PDF_Split_and_Merge;
-using PDF_Split_and_Merge.Core;
 using PstSplit.ToolDetails;
 using PstSplit.Views;
 

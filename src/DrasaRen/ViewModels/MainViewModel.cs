@@ -1,4 +1,3 @@
-using Json_Utility;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -9,7 +8,6 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using PstSplit.Core;
 using PstSplit.loggers;
-using PstSplit.Settings;
 using PstSplit.Views;
 
 namespace PstSplit.ViewModels

@@ -2,8 +2,6 @@ using Aspose.Cells;
 using Microsoft.Data.Sqlite;
 using Microsoft.Win32;
 using PstSplit.Core;
-using PstSplit.LicenseClasses;
-using PstSplit.Services;
 using PstSplit.Views;
 using System;
 using System.Collections;
@@ -15,7 +13,6 @@ using System.Text;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Input;
-using static PstSplit.ViewModels.DataEditingViewModel;
 
 namespace PstSplit.ViewModels
 {

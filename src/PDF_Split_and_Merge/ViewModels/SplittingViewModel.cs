@@ -3,7 +3,6 @@ using Microsoft.Win32;
 using PDF_Split_and_Merge.Models;
 using PstSplit.Core;
 using PstSplit.loggers;
-using PstSplit.Properties;
 using PstSplit.ToolDetails;
 using System.Windows;
 using System.Windows.Threading;
