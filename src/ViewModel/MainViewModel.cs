@@ -30,4 +30,5 @@ public class ExportOptions
     public bool DB1 { get; set; } = true;
     public bool DB3 { get; set; }
     public bool MaintainFolderTree { get; set; }
+    public bool SkipBlankLines { get; set; }
 }

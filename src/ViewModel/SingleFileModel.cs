@@ -32,6 +32,17 @@ namespace PDF_Split_and_Merge.Models
             get => _status;
             set => SetProperty(ref _status, value);
         }
+
+        public static ProcessedFileInfo FromJsonFile(JsonFile file)
+        {
+            return new ProcessedFileInfo
+            {
+                FileName = file.FileName,
+                Size = file.Size,
+                Status = "Processing...",
+                Recordrow = 0
+            };
+        }
     }
 
     public class JsonFile : INotifyPropertyChanged

@@ -1111,7 +1111,7 @@ namespace PstSplit.ViewModels
                 catch (JsonException)
                 {
                     string extractedJson =
-                        ExtractJsonContent(json);
+                        ExtractFirstJsonValue(json);
 
                     if (string.IsNullOrWhiteSpace(extractedJson))
                     {
@@ -1323,7 +1323,7 @@ namespace PstSplit.ViewModels
                                     typeof(string));
 
                                 string? columnValue =
-                                    GetJsonValueAsString(
+                                    JsonElementToString(
                                         scalarProperty.Value);
 
                                 foreach (DataRow row in
@@ -1348,8 +1348,8 @@ namespace PstSplit.ViewModels
                         // }
                         // --------------------------------------------
 
-                        var objectTable =
-                            ConvertObjectToDataTable(root);
+                        var objectTable = new DataTable("JsonData");
+                        AddJsonObjectToTable(objectTable, root);
 
                         if (objectTable.Columns.Count > 0)
                         {
@@ -1375,7 +1375,7 @@ namespace PstSplit.ViewModels
                     DataRow valueRow = valueTable.NewRow();
 
                     valueRow["Value"] =
-                        GetJsonValueAsString(root);
+                        JsonElementToString(root);
 
                     valueTable.Rows.Add(valueRow);
 

@@ -218,7 +218,7 @@ public partial class HomeView : UserControl
 
             // re-attach handlers
             PreviewBrowser.LoadCompleted += PreviewBrowser_LoadCompleted;
-            PreviewBrowser.ObjectForScripting = new PreviewScriptBridge(this);
+            PreviewBrowser.ObjectForScripting = new PstSplit.Views.PreviewScriptBridge(this);
             SuppressScriptErrors(PreviewBrowser);
         }
         catch

@@ -172,6 +172,57 @@ namespace PstSplit.ViewModels
             }
         }
 
+        private sealed partial class bx
+        {
+            private int om;
+
+            private string oo;
+
+            private readonly int op;
+
+            public string oq;
+
+            public CancellationToken os;
+
+            private FileStream ot;
+
+            private StreamReader ou;
+
+            private System.Text.StringBuilder ov;
+
+            private bool ow;
+
+            private string path;
+
+            private CancellationToken token;
+
+            public bx(int state)
+            {
+                om = state;
+                op = Environment.CurrentManagedThreadId;
+            }
+
+            void IDisposable.Dispose()
+            {
+                int state = om;
+                if (state == -3)
+                {
+                    ox();
+                }
+                else if (state == -4 || state == 1 || state == 2)
+                {
+                    try
+                    {
+                        oy();
+                    }
+                    finally
+                    {
+                        ox();
+                    }
+                }
+            }
+        }
+
         private static class bt
         {
             public static System.Runtime.CompilerServices.CallSite<Action<System.Runtime.CompilerServices.CallSite, object, string>> my;

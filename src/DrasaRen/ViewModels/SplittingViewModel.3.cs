@@ -576,7 +576,7 @@ namespace PstSplit.ViewModels
 
                         while (reader.Read())
                         {
-                            if (reader.TokenType == JsonTokenType.StartObject)
+                            if (reader.TokenType == System.Text.Json.JsonTokenType.StartObject)
                             {
                                 count++;
 

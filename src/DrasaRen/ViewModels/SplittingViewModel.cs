@@ -88,6 +88,10 @@ namespace PstSplit.ViewModels
 
         private int _yamlCurrentRow;
 
+        private bool updatedRecord = true;
+
+        private string _outputFormat;
+
         private const int AccessMaximumFieldsPerTable = 255;
 
         private const int AccessSafeFieldsPerTable = 250;
@@ -102,6 +106,12 @@ namespace PstSplit.ViewModels
 
 
         private string _currentFileName = "";
+
+        private string _currentFile = "";
+
+        private string _percentageMSG = "";
+
+        private string _detailCurrentFile = "";
 
 
         private bool _isIndeterminateProgress = true;
@@ -394,6 +404,11 @@ namespace PstSplit.ViewModels
 
 
 
+        private void UpdateYamlProgress(long currentRow)
+        {
+            _yamlCurrentRow = (int)currentRow;
+        }
+
         private List<string> ReadHeaderRows(
       IEnumerator<string> reader,
       int keepRows)
@@ -499,6 +514,24 @@ namespace PstSplit.ViewModels
         {
             get => _currentFileName;
             set => SetProperty(ref _currentFileName, value);
+        }
+
+        public string CurrentFile
+        {
+            get => _currentFile;
+            set => SetProperty(ref _currentFile, value);
+        }
+
+        public string PercentageMSG
+        {
+            get => _percentageMSG;
+            set => SetProperty(ref _percentageMSG, value);
+        }
+
+        public string DetailCurrentFile
+        {
+            get => _detailCurrentFile;
+            set => SetProperty(ref _detailCurrentFile, value);
         }
 
         public int ProcessedCount
@@ -624,14 +657,6 @@ namespace PstSplit.ViewModels
         #endregion
 
         #region Processing
-        EnhancedYamlGenerator _enhancedGenerator =
-            new EnhancedYamlGenerator();
-
-        SqlTypePredictor _typePredictor =
-            new();
-
-        SchemaProfiler _schemaProfiler =
-            new();
         private async void StartProcess()
         {
             if (_processingTask != null &&
@@ -791,510 +816,6 @@ namespace PstSplit.ViewModels
             }
         }
 
-        private async Task ProcessFiles(CancellationToken token)
-        {
-            string currentCategory = string.Empty;
-
-            for (int i = 0;
-     i < (_selectedFiles?.Count ?? 0);
-     i++)
-            {
-                ThrowIfStopped();
-                // Check for cancellation
-
-                if (_cts?.IsCancellationRequested == true)
-                    break;
-
-                var file = _selectedFiles[i];
-
-                // =========================================
-                // Build category folders
-                // =========================================
-
-
-
-                string outputBaseFolder =
-                    GetOutputDirectoryForFile(file);
-
-                string newcategory =
-                    _enhancedGenerator
-                    .ExtractCategoryFromFilePath(
-                        file.Path);
-
-                if (currentCategory != newcategory)
-                {
-                    _enhancedGenerator =
-                        new EnhancedYamlGenerator();
-
-                    _schemaProfiler =
-                        new SchemaProfiler();
-
-                    currentCategory = newcategory;
-                }
-
-                string destinationFolder = outputBaseFolder;
-
-                int fileProgress =
-                    (int)((double)i / _selectedFiles.Count * 100);
-
-                var processedFile = new ProcessedFileInfo
-                {
-                    FileName = Path.GetFileName(file.Path),
-                    Size = GetFileSize(file.Path),
-                    Status = "Processing",
-                    Path = file.Path
-                };
-
-                ProcessedFiles.Add(processedFile);
-
-                string tempFile = string.Empty;
-
-                bool recordUpdated = false;
-
-                await Application.Current.Dispatcher.InvokeAsync(() =>
-                {
-                    CurrentFileName = Path.GetFileName(file.Path);
-                    CurrentFileSize = GetFileSize(file.Path);
-
-                    IsIndeterminateProgress = true;
-
-                    Progress =
-                        _totalFiles == 0
-                        ? 0
-                        : (double)_completedFiles / _totalFiles * 100;
-
-                    Status = $"Processing {CurrentFileName}...";
-                    CurrentFileStatus = "Processing...";
-
-                    Recordrow = 0;
-                });
-
-                try
-                {
-                    if (file.SkipStructuredSchemaOutput)
-                    {
-                        var structuredResult =
-                            await Task.Run(
-                                () => WriteStructuredSchemaOutputs(
-                                    file,
-                                    destinationFolder,
-                                    token),
-                                token);
-
-                        processedFile.Recordrow =
-                            structuredResult.ProcessedItems;
-
-                        processedFile.FileType =
-                            structuredResult.ProcessedItems == 1
-                                ? "Schema"
-                                : "Table";
-
-                        processedFile.OutputFile =
-                            structuredResult.CreatedFiles.Count == 1
-                                ? structuredResult.CreatedFiles[0].OutputFile
-                                : $"{structuredResult.CreatedFiles.Count} schema files";
-
-                        processedFile.OutputDirectory =
-                            structuredResult.PrimaryOutputFile;
-
-                        processedFile.Status = "Completed";
-
-                        _successCount++;
-                        _completedFiles++;
-                        ReleaseProcessingMemory();
-
-                        await Application.Current.Dispatcher.InvokeAsync(() =>
-                        {
-                            CurrentFileStatus = "Completed";
-                            Recordrow =
-                                Math.Max(Recordrow, structuredResult.ProcessedItems);
-                            Status =
-                                $"Processed {processedFile.FileName} ({_completedFiles}/{_totalFiles})";
-                        });
-
-                        continue;
-                    }
-
-                    tempFile = await Task.Run(async () =>
-                    {
-                        SQLTableSchema sourceSchema =
-                         new();
-
-                        if (file.Path.Contains("access/", StringComparison.OrdinalIgnoreCase))
-                        {
-                            sourceSchema = ExtractSQLiteSchema(file.Path);
-                        }
-                        else if (file.Path.Contains("sqlite/", StringComparison.OrdinalIgnoreCase))
-                        {
-                            sourceSchema = ExtractSchema(file.Path);
-                        }
-
-                        if (file.Category is "json")
-                        {
-                            _enhancedGenerator =
-                                new EnhancedYamlGenerator();
-                        }
-
-                        // Determine base name for output file
-                        // For JSON with a selected table, use table name
-                        string baseName = Path.GetFileNameWithoutExtension(file.Path);
-                        string category = file.SelectedTableName ?? baseName;
-
-                        CreateJsonFolders(_destinationPath, category);
-
-                        var result = GetJsonTables(file.Path);
-
-                        if (result != null &&
-                            result.Tables.Count > 0)
-                        {
-                            // Separate main tables from linked tables
-                            var mainTables = result.Tables
-                                .Where(t => string.IsNullOrEmpty(t.ParentTable))
-                                .ToList();
-
-                            var linkedTables = result.Tables
-                                .Where(t => t.ParentTable != null)
-                                .ToList();
-
-                            // If only ONE main table is selected (or no specific selection),
-                            // render it fully even if it's a linked table
-                            JsonTable? selectedTable = null;
-                            List<JsonTable> tablesToProcess = new();
-
-                            // Check if a specific table is selected in metadata
-                            if (!string.IsNullOrEmpty(file.SelectedTableName))
-                            {
-                                // Find the selected table (could be any type now)
-                                selectedTable = result.Tables
-                                    .FirstOrDefault(t =>
-                                        t.Name == file.SelectedTableName);
-
-                                if (selectedTable != null)
-                                {
-                                    if (selectedTable.ParentTable == null)
-                                    {
-                                        // Selected table is a main table - output with its linked tables
-                                        tablesToProcess.Add(selectedTable);
-                                        var linkedChildren = linkedTables
-                                            .Where(t => t.ParentTable == selectedTable.Name)
-                                            .ToList();
-                                        tablesToProcess.AddRange(linkedChildren);
-
-                                        _enhancedGenerator.AddCategory(
-                                            $"{selectedTable.Name} ({getMain(@file.Path)})",
-                                            selectedTable.Rows);
-
-                                        result.Tables = tablesToProcess;
-                                        _enhancedGenerator.Generate(destinationFolder, result);
-                                    }
-                                    else
-                                    {
-                                        string sanitizedPath = SanitizePathComponent(selectedTable.Name);
-
-                                        // Selected table is a linked table - output ONLY the linked table
-                                        JsonTable? parentTable = result.Tables
-                                            .FirstOrDefault(t =>
-                                                t.Name == selectedTable.ParentTable);
-
-                                        int rowCount = selectedTable.RowCount;
-
-                                        if (selectedTable.Rows.Count > rowCount)
-                                            rowCount = selectedTable.Rows.Count;
-
-                                        double percent = Math.Round((double)selectedTable.Rows.Count / rowCount * 100);
-
-                                        // Page based tables do not need the long percentage status.
-                                        // They should update quickly and simply.
-                                        // ===============================
-                                        // Page based tables
-                                        // ===============================
-
-                                        // Get FIRST main table of database
-                                        JsonTable pageMain =
-                                            CJSONFrm.BuildTables(
-                                                GetFirstMainTable(file.Path));
-
-                                        string pageFileName =
-                                                $"{pageMain.Name}";
-
-                                        string pageYamlFile =
-                                            Path.Combine(
-                                                destinationFolder,
-                                                pageFileName + ".yaml");
-
-                                        // Update progress
-                                        updatedRecord = true;
-                                        
-                                        Recordrow = 0;
-
-                                        
-                                        UpdateProgress(
-                                            processedFile,
-                                            $"{pageMain.Name} - {percent}%",
-                                            selectedTable.Rows.Count,
-                                            selectedTable.Rows.Count);
-
-                                        
-                                        if (!IsCurrentFileEmpty(processedFile))
-                                        {
-                                            // Writes table rows
-                                            _enhancedGenerator.WriteFirstMainTableToYaml(
-                                                destinationFolder,
-                                                selectedTable,
-                                                pageYamlFile);
-
-                                           
-                                        }
-                                        else
-                                        {
-                                            // APPEND
-                                            FileInfo fileInfo = new(pageYamlFile);
-                                            WriteYaml(fileInfo);
-                                        }
-
-                                        // ===============================
-                                        // Second table - Fast
-                                        // ===============================
-
-                                        string secondFileName =
-                                            $"{parentTable.Name} ({getMain(@file.Path)})";
-
-                                        DataTable mainTable =
-                                            CJSONFrm.BuildTables(
-                                                getTable(@file.Path));
-
-                                        string safeFileName =
-                                            new string(
-                                                secondFileName
-                                                .Select(ch =>
-                                                    Path.GetInvalidFileNameChars().Contains(ch)
-                                                    ? '_'
-                                                    : ch)
-                                                .ToArray());
-
-                                        if (File.Exists($@"{destinationFolder}/{safeFileName}.yaml"))
-                                        {
-                                            await Application.Current.Dispatcher.InvokeAsync(() =>
-                                            {
-                                                CurrentFileStatus =
-                                                    $"Appending {secondFileName} ({_completedFiles}/{_totalFiles})...";
-
-                                                Status =
-                                                    $"Appending {secondFileName}...";
-                                            });
-
-                                            _enhancedGenerator.WriteTable(
-                                                destinationFolder,
-                                                parentTable,
-                                                GetTables(mainTable));
-                                        }
-                                        else
-                                        {
-                                            await Application.Current.Dispatcher.InvokeAsync(() =>
-                                            {
-                                                CurrentFileStatus =
-                                                    $"Creating {secondFileName} ({_completedFiles}/{_totalFiles})...";
-
-                                                Status =
-                                                    $"Creating {secondFileName}...";
-                                            });
-
-                                            _enhancedGenerator.WriteFirstMainTableToYaml(
-                                                destinationFolder,
-                                                GetTables(mainTable),
-                                                destinationFolder + "/" + safeFileName + ".yaml");
-                                        }
-                                        // Update progress
-                                        UpdateProgress(
-                                                processedFile,
-                                                $"{parentTable.Name} ({getMain(@file.Path)}) - 100%",
-                                                parentTable.Rows.Count,
-                                                parentTable.Rows.Count);
-                                    }
-                                }
-                                else
-                                {
-                                    // Fallback: output all tables
-                                    foreach (var table in result.Tables)
-                                    {
-                                        _enhancedGenerator.AddCategory(table.Name, table.Rows);
-                                    }
-
-                                    _enhancedGenerator.Generate(destinationFolder, result);
-                                }
-                            }
-                            else
-                            {
-                                // No specific table selected - check if there's exactly ONE main table
-                                if (mainTables.Count == 1)
-                                {
-                                    // Only one main table - output it with all its linked tables
-                                    selectedTable = mainTables[0];
-                                    tablesToProcess.Add(selectedTable);
-
-                                    // Add only linked tables that belong to this main table
-                                    var linkedChildren = linkedTables
-                                        .Where(t => t.ParentTable == selectedTable.Name)
-                                        .ToList();
-                                    tablesToProcess.AddRange(linkedChildren);
-
-                                    _enhancedGenerator.AddCategory(
-                                        $"{selectedTable.Name} ({getMain(@file.Path)})",
-                                        selectedTable.Rows);
-
-                                    result.Tables = tablesToProcess;
-                                    _enhancedGenerator.Generate(destinationFolder, result);
-                                }
-                                else if (mainTables.Count > 1)
-                                {
-                                    // Multiple main tables - output all main tables with their linked tables
-                                    result.Tables = mainTables
-                                        .SelectMany(t => new[] { t }
-                                            .Concat(linkedTables.Where(lt => lt.ParentTable == t.Name)))
-                                        .ToList();
-
-                                    _enhancedGenerator.Generate(destinationFolder, result);
-                                }
-                                else
-                                {
-                                    // No main tables found - output all tables
-                                    _enhancedGenerator.Generate(destinationFolder, result);
-                                }
-                            }
-                        }
-
-                        bool isUpdatedRecords =
-                                                   updatedRecord;
-
-                        updatedRecord = false;
-
-
-
-                        var count =
-                            GetCount(file.Path);
-
-                        _schemaProfiler.Profile(
-                                                                                                                _selectedData);
-
-                        _enhancedGenerator.GenerateSchema(
-                            destinationFolder,
-                            _schemaProfiler.GetProfiles());
-
-                        if (sourceSchema.Fields.Count > 0)
-                        {
-                            GenerateAccessUsageReport(
-                                destinationFolder,
-                                sourceSchema,
-                                _schemaProfiler.GetProfiles());
-
-                            _enhancedGenerator.GenerateUsageReport(
-                                destinationFolder,
-                                sourceSchema.Table,
-                                sourceSchema.Fields,
-                                _schemaProfiler.GetProfiles());
-                        }
-
-                        return string.Empty;
-                    });
-
-                    // The listing task clears ProcessedFiles on Dispatcher.
-                    // Re-check membership after that task completes so background
-                    // worker updates do not reference a removed item afterward.
-                    if (ProcessedFiles.Contains(processedFile))
-                    {
-                        processedFile.Status = "Completed";
-
-                        if (file.Path.Contains("access/", StringComparison.OrdinalIgnoreCase))
-                            processedFile.Recordrow = _accessScanRows;
-                    }
-
-                    _successCount++;
-                    _completedFiles++;
-
-                    ReleaseProcessingMemory();
-                    updatedRecord = false;
-
-
-                    await Application.Current.Dispatcher.InvokeAsync(() =>
-                    {
-                        if (processedFile != null)
-                        {
-                            if (file.Path.Contains("access/", StringComparison.OrdinalIgnoreCase))
-                                processedFile.Recordrow = _accessScanRows;
-                            else if (updatedRecord && file.Path.Contains("json/", StringComparison.OrdinalIgnoreCase))
-                                processedFile.Recordrow = _accessScanRows;
-
-                            CurrentFileStatus = "Completed";
-
-                            UpdateRecordCount(
-                                                processedFile.FileName,
-                                                file.Path.Contains("access/", StringComparison.OrdinalIgnoreCase) &&
-                                                _accessScanRows > 0
-                                                    ? _accessScanRows
-                                                    : (updatedRecord && file.Path.Contains("json/", StringComparison.OrdinalIgnoreCase))
-                                                        ? _accessScanRows
-                                                        : (int)Recordrow);
-
-                            Status =
-                                $"Processed {processedFile.FileName} ({_completedFiles}/{_totalFiles}) - Rows {processedFile.Recordrow}";
-                        }
-                    });
-                }
-                catch (Exception ex)
-                {
-                    PstSplit.loggers.CLogger.GetObject().WriteLog(
-  $"ProcessFiles : {ex}",
-  752,
-  nameof(ProcessFiles));
-                    // Update on dispatcher thread
-                    await Application.Current.Dispatcher.InvokeAsync(() =>
-                    {
-                        // Check if processedFile still exists and is still relevant
-                        if (processedFile != null && ProcessedFiles.Contains(processedFile))
-                        {
-                            processedFile.Status = "Failed";
-                            CurrentFileStatus = "Failed";
-                            Status = $"Failed {processedFile.FileName} - {ex.Message}";
-                        }
-                    });
-
-                    _failedCount++;
-                    _completedFiles++;
-                }
-                finally
-                {
-                    file = null;
-                    processedFile = null;
-
-                    if (!string.IsNullOrWhiteSpace(tempFile))
-                    {
-                        try
-                        {
-                            if (File.Exists(tempFile))
-                                File.Delete(tempFile);
-                        }
-                        catch
-                        {
-                        }
-                    }
-
-                    // Refresh progress in the same order used by the other progress loops.
-                    if (_totalFiles > 0
-                        && (_completedFiles % _options.RecordInterval == 0
-                            || _completedFiles == _totalFiles))
-                    {
-                        System.Windows.Application.Current.Dispatcher.Invoke(() =>
-                        {
-                            Progress = (double)_completedFiles / _totalFiles * 100;
-                            Status = $"Processing file {_completedFiles} of {_totalFiles}";
-                        });
-                    }
-
-                    ReleaseProcessingMemory();
-                }
-            }
-        }
-
         #endregion
 
         #region Helpers
@@ -1414,6 +935,16 @@ namespace PstSplit.ViewModels
                     1200,
                     nameof(UpdateProgress));
             }
+        }
+
+        private string GetDatabaseExtension()
+        {
+            if (_options.IsSQLite)
+            {
+                return _options.SQLite3 ? ".sqlite3" : _options.SQLite2 ? ".sqlite2" : ".sqlite";
+            }
+
+            return _options.DB3 ? ".db3" : ".db";
         }
 
         private string GetOutputDirectoryForFile(JsonFile file)

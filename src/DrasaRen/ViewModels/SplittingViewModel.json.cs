@@ -390,6 +390,41 @@ namespace PstSplit.ViewModels
 		}
 
 
+		private DataTable CreateEmptyJsonTable()
+		{
+			var table = new DataTable("JsonData");
+			EnsureColumnExists(table, "JsonValue");
+			return table;
+		}
+
+
+		private string GetDbTypeFromObject(List<Dictionary<string, object?>> rows, string column)
+		{
+			string? finalType = null;
+
+			foreach (var row in rows)
+			{
+				if (row == null || !row.TryGetValue(column, out var value) || value == null)
+				{
+					continue;
+				}
+
+				string valueType = GetSQLiteType(value);
+
+				if (finalType == null)
+				{
+					finalType = valueType;
+				}
+				else if (finalType != valueType)
+				{
+					return "TEXT";
+				}
+			}
+
+			return finalType ?? "TEXT";
+		}
+
+
 		private List<string> GetDbColumnNames(List<Dictionary<string, object?>> rows)
 		{
 			try

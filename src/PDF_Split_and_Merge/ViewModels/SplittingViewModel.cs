@@ -58,7 +58,7 @@ namespace PstSplit.ViewModels
                     Recordrow = 0
                 };
 
-                await Application.Current.Dispatcher.InvokeAsync(() => ProcessedFile.Add(processedFile));
+                await Application.Current.Dispatcher.InvokeAsync(() => ProcessedFiles.Add(processedFile));
 
                 try
                 {
@@ -80,7 +80,7 @@ namespace PstSplit.ViewModels
 
                         await Task.Run(() =>
                         {
-                            ConvertJsonToSqlScript(file.Path, outputFile, progress);
+                            ConvertJsonToSql(file.Path, outputFile, progress);
                         }, token);
                     }
                     else if (_options.IsSQLite)
@@ -91,7 +91,7 @@ namespace PstSplit.ViewModels
 
                         await Task.Run(() =>
                         {
-                            ConvertJsonToDatabase(file.Path, outputFile, "SQLite", progress);
+                            ConvertJsonToSQLite(file.Path, outputFile, progress);
                         }, token);
                     }
                     else if (_options.IsDB)
@@ -102,7 +102,7 @@ namespace PstSplit.ViewModels
 
                         await Task.Run(() =>
                         {
-                            ConvertJsonToDatabase(file.Path, outputFile, "H2MV2", progress);
+                            ConvertJsonToDB(file.Path, outputFile, progress);
                         }, token);
                     }
                     else if (_options.IsXml)
@@ -252,7 +252,7 @@ namespace PstSplit.ViewModels
 
                         await Task.Run(() =>
                         {
-                            ConvertJsonToAccess(file.Path, outputFile, "Access", progress);
+                            ConvertJsonToAccdb(file.Path, outputFile, progress);
                         }, token);
                     }
                     else if (_options.IsMDB)
@@ -261,7 +261,7 @@ namespace PstSplit.ViewModels
 
                         await Task.Run(() =>
                         {
-                            ConvertJsonToAccess(file.Path, outputFile, "MDB", progress);
+                            ConvertJsonToAccdb(file.Path, outputFile, progress);
                         }, token);
                     }
                     else

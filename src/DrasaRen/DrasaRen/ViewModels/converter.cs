@@ -65,7 +65,7 @@ namespace PstSplit.ViewModels
                                         }
 
                                         dataTable.Columns.Add(colName, typeof(string));
-                                        string value = GetJsonValueAsString(siblingProp.Value);
+                                        string value = JsonElementToString(siblingProp.Value);
 
                                         foreach (DataRow row in dataTable.Rows)
                                         {
@@ -174,6 +174,119 @@ namespace PstSplit.ViewModels
             }
         }
 
+        private bool IsSimpleJsonObjectArray(JsonElement array)
+        {
+            return array.EnumerateArray().All(item =>
+                item.ValueKind == JsonValueKind.Object &&
+                item.EnumerateObject().All(property =>
+                    property.Value.ValueKind != JsonValueKind.Object &&
+                    property.Value.ValueKind != JsonValueKind.Array));
+        }
+
+        private bool IsPrimitiveJsonArray(JsonElement array)
+        {
+            return array.EnumerateArray().All(item =>
+                item.ValueKind != JsonValueKind.Object &&
+                item.ValueKind != JsonValueKind.Array);
+        }
+
+        /// <summary>
+        /// True when a record holds an object or an array, or a root object holds a nested object.
+        /// </summary>
+        private bool ContainsComplexNestedData(JsonElement element)
+        {
+            if (element.ValueKind == JsonValueKind.Object)
+            {
+                return element.EnumerateObject().Any(property =>
+                    property.Value.ValueKind == JsonValueKind.Object ||
+                    (property.Value.ValueKind == JsonValueKind.Array && ContainsComplexNestedData(property.Value)));
+            }
+
+            return element.ValueKind == JsonValueKind.Array &&
+                element.EnumerateArray().Any(item =>
+                    item.ValueKind == JsonValueKind.Array ||
+                    (item.ValueKind == JsonValueKind.Object &&
+                     item.EnumerateObject().Any(property =>
+                         property.Value.ValueKind == JsonValueKind.Object ||
+                         property.Value.ValueKind == JsonValueKind.Array)));
+        }
+
+        /// <summary>
+        /// Converts each element of a JSON array to a row; nested values stay as JSON text unless flattened.
+        /// </summary>
+        private DataTable ConvertJsonArrayToDataTable(JsonElement array, bool flatten = false)
+        {
+            var rows = new List<Dictionary<string, object>>();
+
+            IEnumerable<JsonElement> items = array.ValueKind == JsonValueKind.Array
+                ? array.EnumerateArray()
+                : new[] { array };
+
+            foreach (JsonElement item in items)
+            {
+                ThrowIfStopped();
+
+                var row = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+
+                if (item.ValueKind != JsonValueKind.Object)
+                {
+                    row["Value"] = JsonElementToString(item);
+                }
+                else
+                {
+                    foreach (JsonProperty property in item.EnumerateObject())
+                    {
+                        if (flatten)
+                            FlattenJsonElements(property.Name, property.Value, row);
+                        else
+                            row[property.Name] = JsonElementToString(property.Value);
+                    }
+                }
+
+                rows.Add(row);
+            }
+
+            var table = new DataTable("JsonData");
+            var columnNames = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+
+            foreach (var row in rows)
+            {
+                foreach (string key in row.Keys)
+                {
+                    if (!columnNames.ContainsKey(key))
+                    {
+                        string columnName = MakeUniqueColumnName(table, MakeValidAccessIdentifier(key));
+                        table.Columns.Add(columnName, typeof(string));
+                        columnNames[key] = columnName;
+                    }
+                }
+            }
+
+            foreach (var row in rows)
+            {
+                ThrowIfStopped();
+
+                DataRow dataRow = table.NewRow();
+
+                foreach (var pair in row)
+                {
+                    dataRow[columnNames[pair.Key]] = Convert.ToString(pair.Value, System.Globalization.CultureInfo.InvariantCulture);
+                }
+
+                table.Rows.Add(dataRow);
+            }
+
+            return table;
+        }
+
+        /// <summary>
+        /// Flattens nested objects and arrays into columns named parent_child.
+        /// </summary>
+        private DataTable ConvertLargeJsonToDataTable(JsonElement root)
+        {
+            return ConvertJsonArrayToDataTable(root, true);
+        }
+
         private void CreateAccessDatabase(string accdbFile)
         {
             try
@@ -222,7 +335,7 @@ namespace PstSplit.ViewModels
                         throw new Exception("Unable to create Access.Application COM object.");
                     }
 
-                    accessApp.NewCurrentDatabase(accdbFile);
+                    accessApp.NewCurrentDatabase(accdbFile, accdbFile.EndsWith(".mdb", StringComparison.OrdinalIgnoreCase) ? 10 : 12);
                     accessApp.CloseCurrentDatabase();
 
                     if (!File.Exists(accdbFile))

@@ -66,9 +66,9 @@ public partial class SplittingViewModel : ViewModelBase
                         UpdateProgress(processedFile, file.FileName, currentRow, totalRows);
                     };
 
-                    string baseOutputDir = string.IsNullOrWhiteSpace(_outputFolder)
+                    string baseOutputDir = string.IsNullOrWhiteSpace(_destinationPath)
                     ? AppDomain.CurrentDomain.BaseDirectory
-                    : _outputFolder;
+                    : _destinationPath;
 
                     string outputFile = "";
 
@@ -115,7 +115,7 @@ public partial class SplittingViewModel : ViewModelBase
 
                         case "mdb":
                             outputFile = Path.Combine(baseOutputDir, file.FileName + ".mdb");
-                            await Task.Run(() => ConvertJsonToMdb(file.Path, outputFile, progress));
+                            await Task.Run(() => ConvertJsonToAccdb(file.Path, outputFile, progress));
                             break;
 
                         case "sql":
@@ -209,7 +209,7 @@ public partial class SplittingViewModel : ViewModelBase
         }
         finally
         {
-            IsBusy = false;
+            IsProcessing = false;
             IsIndeterminateProgress = false;
         }
     }
