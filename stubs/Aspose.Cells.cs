@@ -18,7 +18,7 @@ namespace Aspose.Cells
 
     public enum BackgroundType { None, Solid }
 
-    public enum TextAlignmentType { General, Left, Center, Right }
+    public enum TextAlignmentType { General, Center }
 
     public enum LoadFormat { Tsv }
 
@@ -253,7 +253,8 @@ namespace Aspose.Cells
     // A delimited text file: one row a line, one cell a field.
     public class TxtLoadOptions : LoadOptions
     {
-        public TxtLoadOptions(LoadFormat format) => Separator = format == LoadFormat.Tsv ? '\t' : ',';
+        // Tsv is the only text format the callers name: fields are split on tabs unless told otherwise.
+        public TxtLoadOptions(LoadFormat format) => Separator = '\t';
 
         public Encoding Encoding { get; set; } = Encoding.UTF8;
         public char Separator { get; set; }
@@ -354,12 +355,11 @@ namespace Aspose.Cells
         private static string HtmlCss(Style s) =>
             (s.Font.IsBold ? "font-weight:bold;" : "") +
             (s.IsShaded ? $"background-color:#{s.ForegroundColor.R:X2}{s.ForegroundColor.G:X2}{s.ForegroundColor.B:X2};" : "") +
-            (s.HorizontalAlignment == TextAlignmentType.General ? "" : "text-align:" + s.HorizontalAlignment.ToString().ToLowerInvariant() + ";");
+            (s.HorizontalAlignment == TextAlignmentType.Center ? "text-align:center;" : "");
 
         private void LoadText(string path, TxtLoadOptions options)
         {
-            var cells = Worksheets[0].Cells;
-            Worksheets[0].Name = Path.GetFileNameWithoutExtension(path);
+            var cells = Worksheets.Add(Path.GetFileNameWithoutExtension(path)).Cells;
             int row = 0;
             foreach (var line in File.ReadLines(path, options.Encoding ?? Encoding.UTF8))
             {
@@ -412,6 +412,7 @@ namespace Aspose.Cells
                     book.SetSheetHidden(book.GetSheetIndex(target), SheetState.Hidden);
                 foreach (var ((r, c), cell) in sheet.Cells.Map)
                 {
+                    // A date with no number format of its own still shows as a date (format 22, date and time).
                     var style = cell.StyleOrNull ?? (cell.Value is DateTime ? new Style { Number = 22 } : null);
                     if (cell.Value == null && style == null)
                         continue;
@@ -459,13 +460,8 @@ namespace Aspose.Cells
                     cellStyle.FillForegroundColor = ((HSSFWorkbook)book).GetCustomPalette().FindSimilarColor(color.R, color.G, color.B).Indexed;
                 cellStyle.FillPattern = FillPattern.SolidForeground;
             }
-            cellStyle.Alignment = style.HorizontalAlignment switch
-            {
-                TextAlignmentType.Left => NpoiAlignment.Left,
-                TextAlignmentType.Center => NpoiAlignment.Center,
-                TextAlignmentType.Right => NpoiAlignment.Right,
-                _ => NpoiAlignment.General,
-            };
+            cellStyle.Alignment = style.HorizontalAlignment == TextAlignmentType.Center
+                ? NpoiAlignment.Center : NpoiAlignment.General;
             cellStyle.DataFormat = (short)style.Number;
             return cellStyle;
         }

@@ -1,0 +1,197 @@
+using System.Data;
+using System.IO.Compression;
+using System.Text;
+using System.Xml.Linq;
+using Microsoft.Data.Sqlite;
+using NPOI.HSSF.UserModel;
+using NPOI.SS.UserModel;
+using NPOI.XSSF.UserModel;
+using Parquet;
+using UglyToad.PdfPig;
+using Xunit;
+using YamlDotNet.Serialization;
+
+namespace PstSplit.Tests
+{
+    /// <summary>One test a conversion: 12 records in, the demo's first 10 out, read back with a real reader.</summary>
+    public class ConversionTests
+    {
+        private static void AssertDemoRecords(string text)
+        {
+            Assert.Contains("Name 10", text);
+            Assert.Contains("City9", text);
+            Assert.DoesNotContain("Name 11", text);
+        }
+
+        private static void AssertSqliteRecords(string output)
+        {
+            using var connection = new SqliteConnection("Data Source=" + output);
+            connection.Open();
+            using var command = connection.CreateCommand();
+            command.CommandText = "SELECT name FROM sqlite_master WHERE type='table'";
+            string table = (string)command.ExecuteScalar();
+            command.CommandText = $"SELECT COUNT(*), MAX(id), group_concat(name, '|') FROM \"{table}\"";
+            using var reader = command.ExecuteReader();
+            reader.Read();
+            Assert.Equal(10L, reader.GetInt64(0));
+            Assert.Equal(10L, reader.GetInt64(1));
+            Assert.StartsWith("Name 1|Name 2|", reader.GetString(2));
+        }
+
+        private static void AssertSheet(IWorkbook workbook)
+        {
+            ISheet sheet = workbook.GetSheetAt(0);
+            Assert.Equal(10, sheet.LastRowNum);
+            Assert.Equal("name", sheet.GetRow(0).GetCell(1).StringCellValue);
+            Assert.Equal("Name 10", sheet.GetRow(10).GetCell(1).StringCellValue);
+        }
+
+        [Fact]
+        public void SqlScriptInsertsTheDemoRecords()
+        {
+            string sql = File.ReadAllText(Converter.Run("ConvertJsonToSql", Converter.WriteRecords(), ".sql"));
+
+            Assert.Contains("CREATE TABLE", sql);
+            Assert.Equal(10, sql.Split("INSERT INTO").Length - 1);
+            AssertDemoRecords(sql);
+        }
+
+        [Fact]
+        public void SQLiteHoldsTheDemoRecords()
+        {
+            AssertSqliteRecords(Converter.Run("ConvertJsonToSQLite", Converter.WriteRecords(), ".sqlite"));
+        }
+
+        [Fact]
+        public void DBHoldsTheDemoRecords()
+        {
+            AssertSqliteRecords(Converter.Run("ConvertJsonToDB", Converter.WriteRecords(), ".db"));
+        }
+
+        [Fact]
+        public void XmlHoldsTheDemoRecords()
+        {
+            XDocument document = XDocument.Load(Converter.Run("ConvertJsonToXml", Converter.WriteRecords(), ".xml"));
+
+            var names = document.Descendants("name").Select(x => x.Value).ToList();
+            Assert.Equal(10, names.Count);
+            Assert.Equal("Name 10", names[9]);
+        }
+
+        [Fact]
+        public void CsvHasAHeaderAndTheDemoRecords()
+        {
+            string[] lines = File.ReadAllLines(Converter.Run("ConvertJsonToCsv", Converter.WriteRecords(), ".csv"));
+
+            Assert.Equal("Table: Table", lines[0]);
+            Assert.Equal("id,name,city", lines[1]);
+            Assert.Equal("10,Name 10,City10", lines[11]);
+            Assert.Equal(12, lines.Count(line => line.Length > 0));
+        }
+
+        [Fact]
+        public void PdfShowsTheDemoRecordsAsText()
+        {
+            using PdfDocument pdf = PdfDocument.Open(Converter.Run("ConvertJsonToPdf", Converter.WriteRecords(), ".pdf"));
+
+            AssertDemoRecords(string.Join(" ", pdf.GetPages().SelectMany(page => page.GetWords()).Select(word => word.Text)).Replace("Name 1 0", "Name 10"));
+        }
+
+        [Fact]
+        public void DocIsRtfWithTheDemoRecords()
+        {
+            string rtf = File.ReadAllText(Converter.Run("ConvertJsonToDoc", Converter.WriteRecords(), ".doc"));
+
+            Assert.StartsWith(@"{\rtf1", rtf);
+            Assert.Equal(rtf.Count(c => c == '{'), rtf.Count(c => c == '}'));
+            AssertDemoRecords(rtf);
+        }
+
+        [Fact]
+        public void DocxHoldsTheDemoRecords()
+        {
+            using ZipArchive docx = ZipFile.OpenRead(Converter.Run("ConvertJsonToDocx", Converter.WriteRecords(), ".docx"));
+            using var reader = new StreamReader(docx.GetEntry("word/document.xml").Open());
+
+            XDocument document = XDocument.Parse(reader.ReadToEnd());
+            AssertDemoRecords(string.Join("|", document.Descendants().Where(x => x.Name.LocalName == "t").Select(x => x.Value)));
+        }
+
+        [Fact]
+        public void XlsHoldsTheDemoRecords()
+        {
+            using var stream = File.OpenRead(Converter.Run("ConvertJsonToXls", Converter.WriteRecords(), ".xls"));
+            AssertSheet(new HSSFWorkbook(stream));
+        }
+
+        [Fact]
+        public void XlsxHoldsTheDemoRecords()
+        {
+            using var stream = File.OpenRead(Converter.Run("ConvertJsonToXlsx", Converter.WriteRecords(), ".xlsx"));
+            AssertSheet(new XSSFWorkbook(stream));
+        }
+
+        [Fact]
+        public void TxtTableHoldsTheDemoRecords()
+        {
+            AssertDemoRecords(File.ReadAllText(Converter.Run("ConvertJsonToTxt", Converter.WriteRecords(), ".txt")));
+        }
+
+        [Fact]
+        public void HtmlTableHoldsTheDemoRecords()
+        {
+            string html = File.ReadAllText(Converter.Run("ConvertJsonToHtml", Converter.WriteRecords(), ".html"));
+
+            Assert.Contains("<th>name</th>", html);
+            Assert.Contains("<td>10</td><td>Name 10</td><td>City10</td>", html);
+        }
+
+        [Fact]
+        public void DbfCountsAndHoldsTheDemoRecords()
+        {
+            string output = Converter.Run("ConvertJsonToDbf", Converter.WriteRecords(), ".dbf");
+
+            // one .dbf a table, named after the output file and the table
+            byte[] dbf = File.ReadAllBytes(Directory.GetFiles(Path.GetDirectoryName(output), "out_*.dbf").Single());
+
+            Assert.Equal(0x03, dbf[0]);
+            Assert.Equal(10, BitConverter.ToInt32(dbf, 4));
+            AssertDemoRecords(Encoding.ASCII.GetString(dbf));
+        }
+
+        [Fact]
+        public void YamlListsTheDemoRecords()
+        {
+            string yaml = File.ReadAllText(Converter.Run("ConvertJsonToYaml", Converter.WriteRecords(), ".yaml"));
+
+            var records = new DeserializerBuilder().Build().Deserialize<List<Dictionary<string, string>>>(yaml);
+            Assert.Equal(10, records.Count);
+            Assert.Equal("Name 10", records[9]["name"]);
+        }
+
+        [Fact]
+        public async Task ParquetHoldsTheDemoRecords()
+        {
+            string output = Converter.Run("ConvertJsonToParquet", Converter.WriteRecords(), ".parquet");
+
+            await using ParquetReader reader = await ParquetReader.CreateAsync(output);
+            using ParquetRowGroupReader group = reader.OpenRowGroupReader(0);
+            var names = new string[group.RowGroup.NumRows];
+            await group.ReadAsync(reader.Schema.DataFields.Single(field => field.Name == "name"), names, null);
+            Assert.Equal(10, names.Length);
+            Assert.Equal("Name 10", names[9]);
+        }
+
+        [Fact]
+        public void AccessStepFlattensNestedJsonIntoOneTable()
+        {
+            string json = "[{\"id\": 1, \"address\": {\"city\": \"Pune\"}, \"tags\": [\"a\", \"b\"]}, {\"id\": 2, \"address\": {\"city\": \"Goa\"}}]";
+
+            var table = (DataTable)Converter.Call(Converter.Create(Path.GetTempPath()), "ConvertJsonToDataTables", "nested.json", json);
+
+            Assert.Equal(2, table.Rows.Count);
+            Assert.Equal("Goa", table.Rows[1]["address_city"]);
+            Assert.Equal("b", table.Rows[0]["tags_1"]);
+        }
+    }
+}

@@ -1,0 +1,49 @@
+using PDF_Split_and_Merge.Models;
+using Xunit;
+
+namespace PstSplit.Tests
+{
+    public class RuleTests
+    {
+        private static string Extension(ExportOptions options)
+        {
+            return (string)Converter.Call(Converter.Create(Path.GetTempPath(), options), "GetDatabaseExtension");
+        }
+
+        [Fact]
+        public void DatabaseExtensionFollowsTheSubOption()
+        {
+            Assert.Equal(".sqlite", Extension(new ExportOptions { IsSQLite = true }));
+            Assert.Equal(".sqlite2", Extension(new ExportOptions { IsSQLite = true, SQLite1 = false, SQLite2 = true }));
+            Assert.Equal(".sqlite3", Extension(new ExportOptions { IsSQLite = true, SQLite1 = false, SQLite3 = true }));
+            Assert.Equal(".db", Extension(new ExportOptions { IsDB = true }));
+            Assert.Equal(".db3", Extension(new ExportOptions { IsDB = true, DB1 = false, DB3 = true }));
+        }
+
+        [Fact]
+        public void OutputFolderKeepsTheSourceTreeOnlyWhenAsked()
+        {
+            string destination = Path.Combine(Path.GetTempPath(), "pstsplit-" + Guid.NewGuid().ToString("N"));
+            string root = Path.Combine(Path.GetTempPath(), "source");
+            var file = new JsonFile { Path = Path.Combine(root, "2024", "march", "a.json"), SourceRootFolder = root };
+
+            string flat = (string)Converter.Call(Converter.Create(destination, new ExportOptions()), "GetOutputDirectoryForFile", file);
+            string tree = (string)Converter.Call(Converter.Create(destination, new ExportOptions { MaintainFolderTree = true }), "GetOutputDirectoryForFile", file);
+
+            Assert.Equal(destination, flat);
+            Assert.Equal(Path.Combine(destination, "2024", "march"), tree);
+            Assert.True(Directory.Exists(tree));
+        }
+
+        [Fact]
+        public void JsonThatDoesNotParseIsRefused()
+        {
+            string path = Converter.WriteRecords();
+            File.WriteAllText(path, "this is not json");
+
+            var sqlite = Assert.Throws<InvalidOperationException>(() => Converter.Run("ConvertJsonToSQLite", path, ".sqlite"));
+            Assert.Contains("Invalid JSON", sqlite.Message);
+            Assert.Throws<InvalidDataException>(() => Converter.Call(Converter.Create(Path.GetTempPath()), "ConvertJsonToDataTables", path, "this is not json"));
+        }
+    }
+}
