@@ -13,15 +13,9 @@ namespace Aspose.Words
 
     public class License
     {
-        // There is no licence to check here: a stream is always refused.
-        public void SetLicense(Stream stream)
-        {
-            ArgumentNullException.ThrowIfNull(stream);
-            var text = new StreamReader(stream).ReadToEnd();
-            throw new InvalidOperationException(string.IsNullOrWhiteSpace(text)
-                ? "Aspose.Words stand-in: the licence stream holds no licence text."
-                : "Aspose.Words stand-in: no licence can be checked here.");
-        }
+        // There is no Aspose licence here (Lib.AsposeLicense.Get() gives no licence text): every stream is refused.
+        public void SetLicense(Stream stream) =>
+            throw new InvalidOperationException("Aspose.Words stand-in: the stream holds no licence; none is accepted.");
     }
 
     public class Shading
