@@ -7,6 +7,8 @@ using NPOI.HSSF.UserModel;
 using NPOI.SS.UserModel;
 using NPOI.XSSF.UserModel;
 using Parquet;
+using PDF_Split_and_Merge.Models;
+using PstSplit.ViewModels;
 using UglyToad.PdfPig;
 using Xunit;
 using YamlDotNet.Serialization;
@@ -57,9 +59,15 @@ namespace PstSplit.Tests
         }
 
         [Fact]
-        public void SQLiteHoldsTheDemoRecords()
+        public void SQLite3KeepsTheExtensionProcessFilesGivesAndHoldsTheDemoRecords()
         {
-            AssertSqliteRecords(Converter.Run("ConvertJsonToSQLite", Converter.WriteRecords(), ".sqlite"));
+            var options = new ExportOptions { IsSQLite = true, SQLite1 = false, SQLite3 = true };
+            string extension = (string)Converter.Call(Converter.Create(Path.GetTempPath(), options), "GetDatabaseExtension");
+
+            string output = Converter.Run("ConvertJsonToSQLite", Converter.WriteRecords(), extension, options);
+
+            Assert.EndsWith(".sqlite3", output);
+            AssertSqliteRecords(output);
         }
 
         [Fact]
@@ -98,13 +106,15 @@ namespace PstSplit.Tests
         }
 
         [Fact]
-        public void DocIsRtfWithTheDemoRecords()
+        public void DocIsRtfWithTheDemoRecordsAndNestedValuesAsJson()
         {
-            string rtf = File.ReadAllText(Converter.Run("ConvertJsonToDoc", Converter.WriteRecords(), ".doc"));
+            string rtf = File.ReadAllText(Converter.Run("ConvertJsonToDoc", Converter.WriteRecords(", \"address\": {\"zip\": \"411001\"}"), ".doc"));
 
             Assert.StartsWith(@"{\rtf1", rtf);
             Assert.Equal(rtf.Count(c => c == '{'), rtf.Count(c => c == '}'));
             AssertDemoRecords(rtf);
+            Assert.Contains("\"zip\": \"411001\"", rtf);
+            Assert.DoesNotContain("System.Collections", rtf);
         }
 
         [Fact]
@@ -160,13 +170,24 @@ namespace PstSplit.Tests
         }
 
         [Fact]
-        public void YamlListsTheDemoRecords()
+        public void YamlListsTheDemoRecordsOfEachFileOfARun()
         {
-            string yaml = File.ReadAllText(Converter.Run("ConvertJsonToYaml", Converter.WriteRecords(), ".yaml"));
+            SplittingViewModel model = Converter.Create(Path.GetTempPath());
+            Action<int, int> progress = (current, total) => { };
 
-            var records = new DeserializerBuilder().Build().Deserialize<List<Dictionary<string, string>>>(yaml);
-            Assert.Equal(10, records.Count);
-            Assert.Equal("Name 10", records[9]["name"]);
+            for (int run = 0; run < 2; run++)
+            {
+                // records under a nested object, where the demo's count is kept in the view model
+                string json = Converter.WriteRecords();
+                File.WriteAllText(json, "{\"export\": {\"people\": " + File.ReadAllText(json) + "}}");
+                string output = Path.ChangeExtension(json, ".yaml");
+                Converter.Call(model, "ConvertJsonToYaml", json, output, progress);
+
+                var yaml = new DeserializerBuilder().Build().Deserialize<Dictionary<string, Dictionary<string, List<Dictionary<string, string>>>>>(File.ReadAllText(output));
+                var records = yaml["export"]["people"];
+                Assert.Equal(10, records.Count);
+                Assert.Equal("Name 10", records[9]["name"]);
+            }
         }
 
         [Fact]

@@ -48,14 +48,14 @@ namespace PstSplit.Tests
             return output;
         }
 
-        /// <summary>A JSON array of 12 records in a new folder; the demo converts the first 10.</summary>
-        public static string WriteRecords()
+        /// <summary>A JSON array of 12 records in a new folder, each with the extra members given; the demo converts the first 10.</summary>
+        public static string WriteRecords(string extraMembers = "")
         {
             string folder = Path.Combine(Path.GetTempPath(), "pstsplit-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             string path = Path.Combine(folder, "people.json");
             var records = Enumerable.Range(1, 12).Select(i =>
-                $"{{\"id\": {i}, \"name\": \"Name {i}\", \"city\": \"City{i}\"}}");
+                $"{{\"id\": {i}, \"name\": \"Name {i}\", \"city\": \"City{i}\"{extraMembers}}}");
             File.WriteAllText(path, "[" + string.Join(",\n", records) + "]");
             return path;
         }

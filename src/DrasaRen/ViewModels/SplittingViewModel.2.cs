@@ -168,11 +168,6 @@ namespace PstSplit.ViewModels
                         $"No JSON data could be converted from '{Path.GetFileName(jsonFile)}'.");
                 }
 
-                outputFile =
-                    Path.ChangeExtension(
-                        outputFile,
-                        ".sqlite");
-
                 var folder =
                     Path.GetDirectoryName(outputFile);
 

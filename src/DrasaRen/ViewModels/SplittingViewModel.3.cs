@@ -403,7 +403,7 @@ namespace PstSplit.ViewModels
 
                             foreach (JsonProperty property in item.EnumerateObject())
                             {
-                                row[property.Name] = ConvertJsonElementToObject(property.Value);
+                                row[property.Name] = ConvertJsonElementToObject1(property.Value);
                             }
 
                             rowAction(row);
@@ -436,7 +436,7 @@ namespace PstSplit.ViewModels
 
                                 foreach (JsonProperty child in item.EnumerateObject())
                                 {
-                                    row[child.Name] = ConvertJsonElementToObject(child.Value);
+                                    row[child.Name] = ConvertJsonElementToObject1(child.Value);
                                 }
 
                                 rowAction(row);
@@ -454,7 +454,7 @@ namespace PstSplit.ViewModels
 
                         foreach (JsonProperty property in root.EnumerateObject())
                         {
-                            singleRow[property.Name] = ConvertJsonElementToObject(property.Value);
+                            singleRow[property.Name] = ConvertJsonElementToObject1(property.Value);
                         }
 
                         if (singleRow.Count > 0)

@@ -607,6 +607,8 @@ namespace PstSplit.ViewModels
 	string outputFile,
 	Action<int, int>? progress)
 		{
+			_yamlCurrentRow = 0;
+
 			try
 			{
 				ThrowIfStopped();
