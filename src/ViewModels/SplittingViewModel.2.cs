@@ -527,6 +527,32 @@ namespace PstSplit.ViewModels
                     break;
                 }
 
+                // A later value that the first value's type cannot hold widens the column: whole numbers
+                // to long or double, and any other mix to text, so that no value is written as null.
+                foreach (var row in rows)
+                {
+                    if (!row.TryGetValue(columnName, out object? value) || value == null)
+                        continue;
+
+                    bool isWholeNumber = value is int || value is long;
+                    bool isNumber = isWholeNumber || value is float || value is double || value is decimal;
+
+                    if (resultType == typeof(int?) && value is long)
+                        resultType = typeof(long?);
+
+                    if ((resultType == typeof(int?) || resultType == typeof(long?)) && isNumber && !isWholeNumber)
+                        resultType = typeof(double?);
+
+                    if (!(resultType == typeof(int?) && value is int ||
+                          resultType == typeof(long?) && isWholeNumber ||
+                          resultType == typeof(double?) && isNumber ||
+                          resultType == typeof(bool?) && value is bool ||
+                          resultType == typeof(DateTime?) && value is DateTime))
+                    {
+                        resultType = typeof(string);
+                    }
+                }
+
                 return resultType;
             }
             catch (OperationCanceledException)

@@ -186,7 +186,7 @@ public partial class SplittingViewModel : ViewModelBase
                     ? tableName
                     : Path.GetFileNameWithoutExtension(jsonFile);
 
-                tableName = SanitizeSqlIdentifier(tableName);
+                tableName = EscapeSqlIdentifier(SanitizeSqlIdentifier(tableName));
 
                 string? outputDirectory =
                     Path.GetDirectoryName(outputFile);
@@ -207,6 +207,11 @@ public partial class SplittingViewModel : ViewModelBase
                 writer.WriteLine("USE YourDatabaseName;");
                 writer.WriteLine();
 
+                // A column whose values do not all fit the type its name gives is written as text.
+                HashSet<string> textColumns = new(
+                    columns.Where(column => !rows.All(row => IsSqlValue(row, column))),
+                    StringComparer.OrdinalIgnoreCase);
+
                 writer.WriteLine($"CREATE TABLE {tableName} (");
 
                 for (int i = 0; i < columns.Count; i++)
@@ -216,8 +221,9 @@ public partial class SplittingViewModel : ViewModelBase
                     string comma =
                         i == columns.Count - 1 ? "" : ",";
 
-                    string columnDefinition =
-                        GetSqlColumnType(columns[i]);
+                    string columnDefinition = textColumns.Contains(columns[i])
+                        ? GetSimpleSqlType(rows, columns[i])
+                        : GetSqlColumnType(columns[i]);
 
                     writer.WriteLine(
                         $"    {EscapeSqlIdentifier(columns[i])} {columnDefinition}{comma}");
@@ -248,8 +254,9 @@ public partial class SplittingViewModel : ViewModelBase
                                     ? FindPropertyValue(row, column)
                                     : row;
 
-                            values.Add(
-                                GetSqlValue(
+                            values.Add(textColumns.Contains(column)
+                                ? GetSimpleSqlValue(valueElement)
+                                : GetSqlValue(
                                     valueElement,
                                     column));
                         }
@@ -421,6 +428,19 @@ public partial class SplittingViewModel : ViewModelBase
             throw new InvalidOperationException(
                 $"Failed to convert column '{columnName}' value to SQL.",
                 ex);
+        }
+    }
+
+    private bool IsSqlValue(JsonElement row, string columnName)
+    {
+        try
+        {
+            GetSqlValue(row.ValueKind == JsonValueKind.Object ? FindPropertyValue(row, columnName) : row, columnName);
+            return true;
+        }
+        catch (InvalidOperationException)
+        {
+            return false;
         }
     }
 

@@ -51,10 +51,14 @@ namespace PstSplit.Tests
         [Fact]
         public void SqlScriptInsertsTheDemoRecords()
         {
-            string sql = File.ReadAllText(Converter.Run("ConvertJsonToSql", Converter.WriteRecords(), ".sql"));
+            string sql = File.ReadAllText(Converter.Run("ConvertJsonToSql", Converter.WriteRecords(", \"salary\": 1500.5"), ".sql"));
 
-            Assert.Contains("CREATE TABLE", sql);
-            Assert.Equal(10, sql.Split("INSERT INTO").Length - 1);
+            Assert.Contains("CREATE TABLE [Table] (", sql);
+            Assert.Contains("[id] INT,", sql);
+            // a salary that the INT its name gives cannot hold is kept as text
+            Assert.Contains("[salary] VARCHAR(MAX)", sql);
+            Assert.Equal(10, sql.Split("INSERT INTO [Table]").Length - 1);
+            Assert.Contains("(10,'Name 10','City10','1500.5');", sql);
             AssertDemoRecords(sql);
         }
 
@@ -64,7 +68,10 @@ namespace PstSplit.Tests
             var options = new ExportOptions { IsSQLite = true, SQLite1 = false, SQLite3 = true };
             string extension = (string)Converter.Call(Converter.Create(Path.GetTempPath(), options), "GetDatabaseExtension");
 
-            string output = Converter.Run("ConvertJsonToSQLite", Converter.WriteRecords(), extension, options);
+            string json = Converter.WriteRecords();
+            Converter.Run("ConvertJsonToSQLite", json, extension, options);
+            // converting the same file again replaces the first output
+            string output = Converter.Run("ConvertJsonToSQLite", json, extension, options);
 
             Assert.EndsWith(".sqlite3", output);
             AssertSqliteRecords(output);
@@ -73,23 +80,29 @@ namespace PstSplit.Tests
         [Fact]
         public void DBHoldsTheDemoRecords()
         {
-            AssertSqliteRecords(Converter.Run("ConvertJsonToDB", Converter.WriteRecords(), ".db"));
+            string json = Converter.WriteRecords();
+            Converter.Run("ConvertJsonToDB", json, ".db");
+            AssertSqliteRecords(Converter.Run("ConvertJsonToDB", json, ".db"));
         }
 
         [Fact]
         public void XmlHoldsTheDemoRecords()
         {
-            XDocument document = XDocument.Load(Converter.Run("ConvertJsonToXml", Converter.WriteRecords(), ".xml"));
+            XDocument document = XDocument.Load(Converter.Run("ConvertJsonToXml", Converter.WriteRecords(", \"2023\": 5"), ".xml"));
 
             var names = document.Descendants("name").Select(x => x.Value).ToList();
             Assert.Equal(10, names.Count);
             Assert.Equal("Name 10", names[9]);
+            Assert.Equal(10, document.Descendants("_2023").Count());
         }
 
         [Fact]
         public void CsvHasAHeaderAndTheDemoRecords()
         {
-            string[] lines = File.ReadAllLines(Converter.Run("ConvertJsonToCsv", Converter.WriteRecords(), ".csv"));
+            // a UTF-16 file, as Windows PowerShell writes it
+            string json = Converter.WriteRecords();
+            File.WriteAllText(json, File.ReadAllText(json), Encoding.Unicode);
+            string[] lines = File.ReadAllLines(Converter.Run("ConvertJsonToCsv", json, ".csv"));
 
             Assert.Equal("Table: Table", lines[0]);
             Assert.Equal("id,name,city", lines[1]);
@@ -108,23 +121,35 @@ namespace PstSplit.Tests
         [Fact]
         public void DocIsRtfWithTheDemoRecordsAndNestedValuesAsJson()
         {
-            string rtf = File.ReadAllText(Converter.Run("ConvertJsonToDoc", Converter.WriteRecords(", \"address\": {\"zip\": \"411001\"}"), ".doc"));
+            // the second record has a member that the first has not
+            string json = Converter.WriteRecords(", \"address\": {\"zip\": \"411001\"}");
+            File.WriteAllText(json, File.ReadAllText(json).Replace("\"id\": 2,", "\"id\": 2, \"email\": \"b@x.com\","));
+            string rtf = File.ReadAllText(Converter.Run("ConvertJsonToDoc", json, ".doc"));
 
             Assert.StartsWith(@"{\rtf1", rtf);
             Assert.Equal(rtf.Count(c => c == '{'), rtf.Count(c => c == '}'));
             AssertDemoRecords(rtf);
             Assert.Contains("\"zip\": \"411001\"", rtf);
             Assert.DoesNotContain("System.Collections", rtf);
+            Assert.Contains("b@x.com", rtf);
+
+            // an array with no records is a failed conversion
+            File.WriteAllText(json, "[]");
+            Assert.Throws<InvalidOperationException>(() => Converter.Run("ConvertJsonToDoc", json, ".doc"));
         }
 
         [Fact]
         public void DocxHoldsTheDemoRecords()
         {
-            using ZipArchive docx = ZipFile.OpenRead(Converter.Run("ConvertJsonToDocx", Converter.WriteRecords(), ".docx"));
+            string json = Converter.WriteRecords();
+            File.WriteAllText(json, File.ReadAllText(json).Replace("\"id\": 2,", "\"id\": 2, \"email\": \"b@x.com\","));
+            using ZipArchive docx = ZipFile.OpenRead(Converter.Run("ConvertJsonToDocx", json, ".docx"));
             using var reader = new StreamReader(docx.GetEntry("word/document.xml").Open());
 
             XDocument document = XDocument.Parse(reader.ReadToEnd());
-            AssertDemoRecords(string.Join("|", document.Descendants().Where(x => x.Name.LocalName == "t").Select(x => x.Value)));
+            string text = string.Join("|", document.Descendants().Where(x => x.Name.LocalName == "t").Select(x => x.Value));
+            AssertDemoRecords(text);
+            Assert.Contains("b@x.com", text);
         }
 
         [Fact]
@@ -137,8 +162,12 @@ namespace PstSplit.Tests
         [Fact]
         public void XlsxHoldsTheDemoRecords()
         {
-            using var stream = File.OpenRead(Converter.Run("ConvertJsonToXlsx", Converter.WriteRecords(), ".xlsx"));
-            AssertSheet(new XSSFWorkbook(stream));
+            using var stream = File.OpenRead(Converter.Run("ConvertJsonToXlsx", Converter.WriteRecords(", \"version\": \"3.14\", \"joined\": \"2024-01-05\""), ".xlsx"));
+            var workbook = new XSSFWorkbook(stream);
+            AssertSheet(workbook);
+            // text that only looks like a date stays text; a date written year first is a date
+            Assert.Equal("3.14", workbook.GetSheetAt(0).GetRow(1).GetCell(3).StringCellValue);
+            Assert.Equal(new DateTime(2024, 1, 5), workbook.GetSheetAt(0).GetRow(1).GetCell(4).DateCellValue);
         }
 
         [Fact]
@@ -167,6 +196,12 @@ namespace PstSplit.Tests
             Assert.Equal(0x03, dbf[0]);
             Assert.Equal(10, BitConverter.ToInt32(dbf, 4));
             AssertDemoRecords(Encoding.ASCII.GetString(dbf));
+
+            // a target that cannot be written is a failed conversion
+            string json = Converter.WriteRecords();
+            Directory.CreateDirectory(Path.Combine(Path.GetDirectoryName(json), "out_Table.dbf"));
+            Action<int, int> progress = (current, total) => { };
+            Assert.False((bool)Converter.Call(Converter.Create(Path.GetDirectoryName(json)), "ConvertJsonToDbf", json, Path.Combine(Path.GetDirectoryName(json), "out.dbf"), progress));
         }
 
         [Fact]
@@ -178,10 +213,13 @@ namespace PstSplit.Tests
             for (int run = 0; run < 2; run++)
             {
                 // records under a nested object, where the demo's count is kept in the view model
-                string json = Converter.WriteRecords();
+                string json = Converter.WriteRecords(", \"zip\": \"01234\"");
                 File.WriteAllText(json, "{\"export\": {\"people\": " + File.ReadAllText(json) + "}}");
                 string output = Path.ChangeExtension(json, ".yaml");
                 Converter.Call(model, "ConvertJsonToYaml", json, output, progress);
+
+                // text that would read as a number stays quoted
+                Assert.Contains("zip: \"01234\"", File.ReadAllText(output));
 
                 var yaml = new DeserializerBuilder().Build().Deserialize<Dictionary<string, Dictionary<string, List<Dictionary<string, string>>>>>(File.ReadAllText(output));
                 var records = yaml["export"]["people"];
@@ -193,7 +231,10 @@ namespace PstSplit.Tests
         [Fact]
         public async Task ParquetHoldsTheDemoRecords()
         {
-            string output = Converter.Run("ConvertJsonToParquet", Converter.WriteRecords(), ".parquet");
+            // the first id is a whole number, a later one is not
+            string json = Converter.WriteRecords();
+            File.WriteAllText(json, File.ReadAllText(json).Replace("\"id\": 2,", "\"id\": 2.5,"));
+            string output = Converter.Run("ConvertJsonToParquet", json, ".parquet");
 
             await using ParquetReader reader = await ParquetReader.CreateAsync(output);
             using ParquetRowGroupReader group = reader.OpenRowGroupReader(0);
@@ -201,6 +242,9 @@ namespace PstSplit.Tests
             await group.ReadAsync(reader.Schema.DataFields.Single(field => field.Name == "name"), names, null);
             Assert.Equal(10, names.Length);
             Assert.Equal("Name 10", names[9]);
+            var ids = new double?[names.Length];
+            await group.ReadAsync<double>(reader.Schema.DataFields.Single(field => field.Name == "id"), ids, null);
+            Assert.Equal(new double?[] { 1, 2.5, 3 }, ids.Take(3));
         }
 
         [Fact]

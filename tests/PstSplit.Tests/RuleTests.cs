@@ -1,4 +1,5 @@
 using PDF_Split_and_Merge.Models;
+using PstSplit.ViewModels;
 using Xunit;
 
 namespace PstSplit.Tests
@@ -33,6 +34,26 @@ namespace PstSplit.Tests
             Assert.Equal(destination, flat);
             Assert.Equal(Path.Combine(destination, "2024", "march"), tree);
             Assert.True(Directory.Exists(tree));
+        }
+
+        [Fact]
+        public void AccessColumnTypeFitsEveryValueAndTextIsKeptAsWritten()
+        {
+            var table = new System.Data.DataTable();
+            table.Columns.Add("joined");
+            table.Columns.Add("price");
+            table.Columns.Add("zip");
+            table.Rows.Add("2024-01-05", "1.5", "01234");
+            table.Rows.Add("7", "2.25", "00501");
+            SplittingViewModel model = Converter.Create(Path.GetTempPath());
+
+            Assert.Equal("LONGTEXT", Converter.Call(model, "GetAccessType", table, table.Columns["joined"]));
+            Assert.Equal("DOUBLE", Converter.Call(model, "GetAccessType", table, table.Columns["price"]));
+            Assert.Equal("LONGTEXT", Converter.Call(model, "GetAccessType", table, table.Columns["zip"]));
+            Assert.Equal("1", Converter.Call(model, "ConvertValueForAccess", "1", "LONGTEXT"));
+            Assert.Equal("False", Converter.Call(model, "ConvertValueForAccess", "False", "LONGTEXT"));
+            // the Active column, made boolean before the insert
+            Assert.Equal("true", Converter.Call(model, "ConvertValueForAccess", true, "LONGTEXT"));
         }
 
         [Fact]

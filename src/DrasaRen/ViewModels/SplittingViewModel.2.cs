@@ -236,7 +236,8 @@ namespace PstSplit.ViewModels
                     new SqliteConnection(
                         new SqliteConnectionStringBuilder
                         {
-                            DataSource = outputFile
+                            DataSource = outputFile,
+                            Pooling = false
                         }.ToString());
 
                 connection.Open();
@@ -843,6 +844,10 @@ namespace PstSplit.ViewModels
 
                             if (string.IsNullOrWhiteSpace(safeKey))
                                 safeKey = "Field";
+
+                            // an XML name cannot begin with a digit or a hyphen
+                            if (!char.IsLetter(safeKey[0]) && safeKey[0] != '_')
+                                safeKey = "_" + safeKey;
 
                             string val =
                                 kv.Value?.ToString() ?? "";

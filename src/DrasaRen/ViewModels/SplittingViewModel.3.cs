@@ -531,15 +531,9 @@ namespace PstSplit.ViewModels
         private List<string> GetFirstJsonObjectColumns(string jsonFile)
         {
             List<string> columns = new List<string>();
-            bool found = false;
 
             ReadJsonObjectsStreaming(jsonFile, delegate (Dictionary<string, object> row)
             {
-                if (found)
-                {
-                    return;
-                }
-
                 foreach (string key in row.Keys)
                 {
                     if (!string.IsNullOrWhiteSpace(key) && !columns.Contains(key, StringComparer.OrdinalIgnoreCase))
@@ -547,8 +541,6 @@ namespace PstSplit.ViewModels
                         columns.Add(key);
                     }
                 }
-
-                found = true;
             });
 
             return columns;

@@ -315,6 +315,8 @@ namespace PstSplit.ViewModels
 
                 int convertedRows = 0;
 
+                int savedFiles = 0;
+
                 for (int tableIndex = 0;
                      tableIndex < validTables.Count;
                      tableIndex++)
@@ -504,6 +506,8 @@ namespace PstSplit.ViewModels
                         workbook.Save(
                             outputPath,
                             SaveFormat.Dbf);
+
+                        savedFiles++;
                     }
                     catch (OperationCanceledException)
                     {
@@ -562,7 +566,7 @@ namespace PstSplit.ViewModels
 
                 ThrowIfStopped();
 
-                if (convertedRows == 0)
+                if (savedFiles == 0)
                     return false;
 
                 return true;
@@ -1209,7 +1213,7 @@ namespace PstSplit.ViewModels
 
                 using SqliteConnection connection =
                     new SqliteConnection(
-                        "Data Source=" + outputFile);
+                        "Data Source=" + outputFile + ";Pooling=False");
 
                 connection.Open();
 

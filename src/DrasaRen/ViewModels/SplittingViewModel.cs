@@ -174,7 +174,7 @@ namespace PstSplit.ViewModels
                 var max = 250;
 
                 var columns =
-                                tables.AsEnumerable()
+                                conn.GetSchema("Columns", new[] { null, null, tableName, null }).AsEnumerable()
                                     .Where(r =>
                                     r["TABLE_NAME"].ToString() == tableName)
                                     .OrderBy(r => r["ORDINAL_POSITION"])
@@ -248,7 +248,7 @@ namespace PstSplit.ViewModels
                         sourceClone.Parameters.Clear();
                         sourceClone.Parameters.AddWithValue("DIR_Number", DIR_Number);
                         using var r = sourceClone.ExecuteReader();
-                        while (r.Read())
+                        if (r.Read())
                         {
                             if (updatedRecord)
                             {
@@ -1021,7 +1021,7 @@ namespace PstSplit.ViewModels
                         FileOptions.SequentialScan);
 
                 using JsonDocument document =
-                    JsonDocument.Parse(stream, documentOptions);
+                    JsonDocument.Parse(new StreamReader(stream).ReadToEnd(), documentOptions);
 
                 ThrowIfStopped();
 

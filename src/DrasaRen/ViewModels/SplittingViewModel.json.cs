@@ -916,6 +916,7 @@ namespace PstSplit.ViewModels
 					{
 						var serializer =
 							new SerializerBuilder()
+								.WithQuotingNecessaryStrings()
 								.Build();
 
 						yaml =

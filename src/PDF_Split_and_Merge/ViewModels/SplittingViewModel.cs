@@ -209,10 +209,15 @@ namespace PstSplit.ViewModels
                     {
                         var outputFile = Path.Combine(DestinationPath, outputBaseName + ".dbf");
 
-                        await Task.Run(() =>
+                        bool isSuccess = await Task.Run(() =>
                         {
-                            ConvertJsonToDbf(file.Path, outputFile, progress);
+                            return ConvertJsonToDbf(file.Path, outputFile, progress);
                         }, token);
+
+                        if (!isSuccess)
+                        {
+                            throw new InvalidOperationException($"DBF conversion failed for file '{file.FileName}'.");
+                        }
                     }
                     else if (_options.IsYaml)
                     {

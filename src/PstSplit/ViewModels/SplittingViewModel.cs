@@ -995,7 +995,7 @@ public partial class SplittingViewModel : ViewModelBase
             if (totalRows <= 0)
             {
                 progress?.Invoke(0, 0);
-                return;
+                throw new InvalidOperationException("No JSON records found in '" + Path.GetFileName(jsonFile) + "'.");
             }
 
             // Demo limit

@@ -657,6 +657,10 @@ namespace PstSplit.ViewModels
 
                     hasValue = true;
 
+                    // a text number with a leading zero, such as a postal code, keeps its zero as text
+                    if (value.Length > 1 && value[0] == '0' && value.All(char.IsDigit))
+                        hasNonNumericContent = true;
+
                     bool intOk =
                         int.TryParse(
                             value,
@@ -718,7 +722,7 @@ namespace PstSplit.ViewModels
 
                 // Strict typing order
 
-                if (isPureDateTime)
+                if (isPureDateTime && !isPureDouble)
                 {
                     return "DATETIME";
                 }
@@ -733,7 +737,7 @@ namespace PstSplit.ViewModels
                     return "BIGINT";
                 }
 
-                if (isPureDouble || hasDecimal)
+                if (isPureDouble)
                 {
                     return "DOUBLE";
                 }
@@ -929,14 +933,8 @@ namespace PstSplit.ViewModels
 
                 if (string.Equals(accessType, "LONGTEXT", StringComparison.OrdinalIgnoreCase))
                 {
-                    if (bool.TryParse(text, out bool boolValue2))
+                    if (value is bool boolValue2)
                         return boolValue2 ? "true" : "false";
-
-                    if (text == "1")
-                        return "true";
-
-                    if (text == "0")
-                        return "false";
 
                     return text;
                 }

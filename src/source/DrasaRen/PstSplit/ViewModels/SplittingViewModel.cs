@@ -334,10 +334,11 @@ namespace PstSplit.ViewModels
                 // String, with attempts to parse DateTime
                 //
                 var textValue = value.ToString() ?? "";
-                if (DateTime.TryParse(
+                // only a date written year first, such as 2024-01-05, kept at the time it gives
+                if (textValue.Length >= 10 && textValue[4] == '-' && DateTime.TryParse(
                         textValue,
                         System.Globalization.CultureInfo.InvariantCulture,
-                        System.Globalization.DateTimeStyles.None,
+                        System.Globalization.DateTimeStyles.RoundtripKind,
                         out var parsedDate))
                 {
                     cell.PutValue(parsedDate);
