@@ -62,7 +62,7 @@ public partial class HomeView : UserControl
             _ = _owner.LoadExcelRowsOnDemandAsync(sheetIndex, row);
         }
 
-        internal void RequestJsonBatch()
+        public void RequestJsonBatch()
         {
             _ = _owner.LoadNextJsonBatchAsync();
         }
@@ -513,6 +513,10 @@ public partial class HomeView : UserControl
                         requestMore();
                     }};
 
+                    window.appendPages = function(base64) {{
+                        document.getElementById('viewer').insertAdjacentHTML('beforeend', decodeURIComponent(escape(window.atob(base64))));
+                    }};
+
                     window.__onAllPagesLoaded = function() {{
                         loading = false;
                         done = true;
@@ -838,7 +842,7 @@ public partial class HomeView : UserControl
                 // Prefix CSS selectors
                 css = Regex.Replace(
                     css,
-                    @"([^{]+)\{",
+                    @"([^{}]+)\{",
                     match =>
                     {
                         var selector = match.Groups[1].Value.Trim();
@@ -1052,7 +1056,7 @@ public partial class HomeView : UserControl
                 <meta charset='utf-8'>
                 <meta http-equiv='X-UA-Compatible' content='IE=edge'>
                 <style>
-                *{{box - sizing:border-box;
+                *{{box-sizing:border-box;
                     margin:0;
                     padding:0;
                 }}
@@ -1117,7 +1121,7 @@ public partial class HomeView : UserControl
                     font-style:italic;
                 }}
 
-                table{{border - collapse:collapse !important;
+                table{{border-collapse:collapse !important;
                     table-layout:auto !important;
                     width:auto !important;
                 }}
@@ -1145,7 +1149,7 @@ public partial class HomeView : UserControl
                 {panels}
                 <script>
 
-                let currentSheet = 0;
+                let currentSheet = {activeIndex};
                 let currentRow = 500;
                 let isLoading = false;
 
@@ -1160,7 +1164,7 @@ public partial class HomeView : UserControl
 
                     panel.addEventListener(""scroll"", function ()
                     {{
-                        if (isLoading)
+                        if (isLoading || panel._wholeSheet)
                             return;
 
                         let bottom = panel.scrollTop + panel.clientHeight;
@@ -1201,7 +1205,7 @@ public partial class HomeView : UserControl
                         .classList.add(""active"");
 
                     currentSheet = index;
-                    currentRow = 500;
+                    currentRow = panel._nextRow || 500;
                     isLoading = false;
 
                     attachScroll(panel);
@@ -1230,16 +1234,17 @@ public partial class HomeView : UserControl
                             escape(window.atob(base64Html)));
 
                     panel.innerHTML = html;
+                    panel._wholeSheet = true;
 
                     panel.setAttribute(""data-loaded"", ""1"");
 
                     attachScroll(panel);
                 }}
 
-                function appendRows(base64)
+                function appendRows(base64, index)
                 {{
                     var panel =
-                        document.querySelector("".sheet-content.active"");
+                        document.getElementById(""sheet"" + index);
 
                     if (!panel)
                         return;
@@ -1252,7 +1257,8 @@ public partial class HomeView : UserControl
                         ""beforeend"",
                         html);
 
-                    currentRow += 500;
+                    panel._nextRow = (panel._nextRow || 500) + 500;
+                    if (index === currentSheet) currentRow = panel._nextRow;
 
                     isLoading = false;
                 }}
@@ -1264,7 +1270,7 @@ public partial class HomeView : UserControl
 
                 document.addEventListener(""DOMContentLoaded"", function ()
                 {{
-                    currentSheet = 0;
+                    currentSheet = {activeIndex};
                     currentRow = 500;
 
                     var panel =
@@ -1316,7 +1322,7 @@ public partial class HomeView : UserControl
 
             await Dispatcher.InvokeAsync(() =>
             {
-                PreviewBrowser.InvokeScript("appendRows", base64);
+                PreviewBrowser.InvokeScript("appendRows", base64, sheetIndex);
             });
         }
         catch (Exception ex)
@@ -1516,6 +1522,10 @@ public partial class HomeView : UserControl
         {
             throw;
         }
+        catch (DecoderFallbackException)
+        {
+            throw;
+        }
         catch
         {
             return string.Empty;
@@ -1562,6 +1572,10 @@ public partial class HomeView : UserControl
         catch (OperationCanceledException)
         {
             return;
+        }
+        catch (DecoderFallbackException)
+        {
+            RenderHtmlInBrowser(CreateErrorHtml("The JSON file is not valid UTF-8."));
         }
         catch
         {

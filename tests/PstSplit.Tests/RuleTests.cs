@@ -57,6 +57,15 @@ namespace PstSplit.Tests
         }
 
         [Fact]
+        public void FormatPageShowsTheFolderTreeOptionForTheFormatSelectedAtStart()
+        {
+            var page = new ViewPageViewModel(new List<JsonFile>());
+
+            Assert.True(page.IsSqlScript);
+            Assert.True(page.ShowMaintainFolderTree);
+        }
+
+        [Fact]
         public void JsonThatDoesNotParseIsRefused()
         {
             string path = Converter.WriteRecords();

@@ -70,6 +70,7 @@ namespace PstSplit.ViewModels
             _selectedFiles = selectedFiles;
             SelectedFiles = selectedFiles;
             DestinationPath = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
+            UpdateVisibility();
 
 
             foreach (var file in selectedFiles)

@@ -34,7 +34,7 @@ namespace PstSplit.loggers
         {
             if (m_object == null)
             {
-                m_object = new CLogger();
+                Interlocked.CompareExchange(ref m_object, new CLogger(), null);
             }
 
             return m_object;
