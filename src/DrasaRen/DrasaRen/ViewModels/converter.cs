@@ -643,7 +643,6 @@ namespace PstSplit.ViewModels
                 bool isPureBigInt = true;
                 bool isPureDouble = true;
                 bool isPureDateTime = true;
-                bool hasDecimal = false;
                 bool hasNonNumericContent = false;
 
                 foreach (DataRow row in table.Rows)
@@ -682,13 +681,6 @@ namespace PstSplit.ViewModels
                             System.Globalization.CultureInfo.InvariantCulture,
                             out _);
 
-                    bool decimalOk =
-                        decimal.TryParse(
-                            value,
-                            System.Globalization.NumberStyles.Number,
-                            System.Globalization.CultureInfo.InvariantCulture,
-                            out _);
-
                     bool dateOk =
                         DateTime.TryParse(
                             value,
@@ -700,7 +692,6 @@ namespace PstSplit.ViewModels
                     isPureBigInt &= bigIntOk;
                     isPureDouble &= doubleOk;
                     isPureDateTime &= dateOk;
-                    hasDecimal |= decimalOk;
 
                     if (!intOk && !bigIntOk && !doubleOk && !dateOk)
                     {
