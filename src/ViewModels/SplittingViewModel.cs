@@ -480,20 +480,20 @@ public partial class SplittingViewModel : ViewModelBase
 
             text = Regex.Replace(
                 text,
-                @"(?<![A-Za-z0-9_])NaN(?![A-Za-z0-9_])",
-                "null",
+                @"(""(?:\\.|[^""\\])*""|'(?:\\.|[^'\\])*')|(?<![A-Za-z0-9_])NaN(?![A-Za-z0-9_])",
+                match => match.Groups[1].Success ? match.Value : "null",
                 RegexOptions.IgnoreCase);
 
             text = Regex.Replace(
                 text,
-                @"(?<![A-Za-z0-9_])-Infinity(?![A-Za-z0-9_])",
-                "null",
+                @"(""(?:\\.|[^""\\])*""|'(?:\\.|[^'\\])*')|(?<![A-Za-z0-9_])-Infinity(?![A-Za-z0-9_])",
+                match => match.Groups[1].Success ? match.Value : "null",
                 RegexOptions.IgnoreCase);
 
             text = Regex.Replace(
                 text,
-                @"(?<![A-Za-z0-9_])Infinity(?![A-Za-z0-9_])",
-                "null",
+                @"(""(?:\\.|[^""\\])*""|'(?:\\.|[^'\\])*')|(?<![A-Za-z0-9_])Infinity(?![A-Za-z0-9_])",
+                match => match.Groups[1].Success ? match.Value : "null",
                 RegexOptions.IgnoreCase);
 
             return text;

@@ -113,7 +113,10 @@ namespace PstSplit.Tests
         [Fact]
         public void PdfShowsTheDemoRecordsAsText()
         {
-            using PdfDocument pdf = PdfDocument.Open(Converter.Run("ConvertJsonToPdf", Converter.WriteRecords(), ".pdf"));
+            // the records in an array member of the root object
+            string json = Converter.WriteRecords();
+            File.WriteAllText(json, "{\"people\": " + File.ReadAllText(json) + "}");
+            using PdfDocument pdf = PdfDocument.Open(Converter.Run("ConvertJsonToPdf", json, ".pdf"));
 
             AssertDemoRecords(string.Join(" ", pdf.GetPages().SelectMany(page => page.GetWords()).Select(word => word.Text)).Replace("Name 1 0", "Name 10"));
         }
@@ -142,7 +145,8 @@ namespace PstSplit.Tests
         public void DocxHoldsTheDemoRecords()
         {
             string json = Converter.WriteRecords();
-            File.WriteAllText(json, File.ReadAllText(json).Replace("\"id\": 2,", "\"id\": 2, \"email\": \"b@x.com\","));
+            // a control character in a value
+            File.WriteAllText(json, File.ReadAllText(json).Replace("\"id\": 2,", "\"id\": 2, \"email\": \"b@x.com\\u0001\","));
             using ZipArchive docx = ZipFile.OpenRead(Converter.Run("ConvertJsonToDocx", json, ".docx"));
             using var reader = new StreamReader(docx.GetEntry("word/document.xml").Open());
 
@@ -257,6 +261,16 @@ namespace PstSplit.Tests
             Assert.Equal(2, table.Rows.Count);
             Assert.Equal("Goa", table.Rows[1]["address_city"]);
             Assert.Equal("b", table.Rows[0]["tags_1"]);
+
+            // a second object with its members in another order fills the columns the first made
+            var records = new DataTable("JsonData");
+            foreach (string record in new[] { "{\"a\": \"1\", \"b\": \"2\"}", "{\"b\": \"3\", \"a\": \"4\"}" })
+            {
+                Converter.Call(Converter.Create(Path.GetTempPath()), "AddJsonObjectToTable", records, System.Text.Json.JsonDocument.Parse(record).RootElement);
+            }
+
+            Assert.Equal(2, records.Columns.Count);
+            Assert.Equal("4", records.Rows[1]["a"]);
         }
     }
 }

@@ -465,7 +465,10 @@ namespace PstSplit.ViewModels
                         return;
                     }
 
-                    throw new InvalidOperationException("JSON file '" + Path.GetFileName(jsonFile) + "' does not contain JSON objects.");
+                    // a plain value is one row, as the DOCX row reader takes it
+                    Dictionary<string, object> scalarRow = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+                    scalarRow["Value"] = ConvertJsonElementToObject1(root);
+                    rowAction(scalarRow);
                 }
             }
             catch (JsonException ex)
@@ -557,6 +560,8 @@ namespace PstSplit.ViewModels
                     JsonReaderState readerState = default(JsonReaderState);
                     int count = 0;
                     int filled = 0;
+                    // depth of a counted object that did not fit in the buffer: its nested objects are not records
+                    int resumeDepth = -1;
 
                     while (true)
                     {
@@ -568,12 +573,23 @@ namespace PstSplit.ViewModels
 
                         while (reader.Read())
                         {
+                            if (resumeDepth >= 0)
+                            {
+                                if (reader.TokenType == System.Text.Json.JsonTokenType.EndObject && reader.CurrentDepth == resumeDepth)
+                                {
+                                    resumeDepth = -1;
+                                }
+
+                                continue;
+                            }
+
                             if (reader.TokenType == System.Text.Json.JsonTokenType.StartObject)
                             {
                                 count++;
 
                                 if (!reader.TrySkip())
                                 {
+                                    resumeDepth = reader.CurrentDepth;
                                     break;
                                 }
                             }
@@ -776,6 +792,9 @@ namespace PstSplit.ViewModels
             {
                 return string.Empty;
             }
+
+            // control characters are not allowed in XML 1.0 and would leave the document unreadable
+            value = new string(value.Where(c => System.Xml.XmlConvert.IsXmlChar(c) || char.IsSurrogate(c)).ToArray());
 
             return System.Security.SecurityElement.Escape(value) ?? string.Empty;
         }

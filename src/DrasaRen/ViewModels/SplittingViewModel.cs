@@ -190,11 +190,12 @@ namespace PstSplit.ViewModels
 
                 OleDbDataReader reader = null;
 
+                using (sourceClone)
                 using (var cmd = new OleDbCommand(
                            $"SELECT * FROM [{tableName}] Where DIR_Number=1",
                            conn))
                 {
-                    reader = cmd.ExecuteReader();
+                    using (reader = cmd.ExecuteReader())
 
                     while (true)
                     {
@@ -1086,20 +1087,24 @@ namespace PstSplit.ViewModels
             {
                 throw;
             }
-            catch (JsonException)
+            catch (JsonException ex)
             {
+                PstSplit.loggers.CLogger.GetObject().WriteLog($"GetJsonTables - {Path.GetFileName(jsonFile)} : {ex}", 313, "GetJsonTables");
                 return result;
             }
-            catch (UnauthorizedAccessException)
+            catch (UnauthorizedAccessException ex)
             {
+                PstSplit.loggers.CLogger.GetObject().WriteLog($"GetJsonTables - {Path.GetFileName(jsonFile)} : {ex}", 313, "GetJsonTables");
                 return result;
             }
-            catch (IOException)
+            catch (IOException ex)
             {
+                PstSplit.loggers.CLogger.GetObject().WriteLog($"GetJsonTables - {Path.GetFileName(jsonFile)} : {ex}", 313, "GetJsonTables");
                 return result;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                PstSplit.loggers.CLogger.GetObject().WriteLog($"GetJsonTables - {Path.GetFileName(jsonFile)} : {ex}", 313, "GetJsonTables");
                 return result;
             }
         }

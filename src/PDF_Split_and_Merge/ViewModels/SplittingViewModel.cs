@@ -279,7 +279,7 @@ namespace PstSplit.ViewModels
                     Interlocked.Increment(ref _completedFiles);
                     Interlocked.Increment(ref _successCount);
 
-                    int completed = _completedFiles;
+                    int completed = _completedFiles + _failedCount;
 
                     await Application.Current.Dispatcher.InvokeAsync(() =>
                     {

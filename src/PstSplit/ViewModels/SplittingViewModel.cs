@@ -185,6 +185,20 @@ public partial class SplittingViewModel : ViewModelBase
 
             var root = document.RootElement;
 
+            // the records in the first array member of a root object are the rows, as the DOC and DOCX readers take them
+            if (root.ValueKind == JsonValueKind.Object)
+            {
+                foreach (var property in root.EnumerateObject())
+                {
+                    if (property.Value.ValueKind == JsonValueKind.Array &&
+                        property.Value.EnumerateArray().Any(x => x.ValueKind == JsonValueKind.Object))
+                    {
+                        root = property.Value;
+                        break;
+                    }
+                }
+            }
+
             int totalRows = 0;
 
             if (root.ValueKind == JsonValueKind.Array)
@@ -722,6 +736,7 @@ public partial class SplittingViewModel : ViewModelBase
 
             if (columns.Count == 0)
             {
+                CreateEmptyPdf(outputFile, "No JSON records found.");
                 return;
             }
 

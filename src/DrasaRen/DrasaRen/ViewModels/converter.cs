@@ -106,6 +106,10 @@ namespace PstSplit.ViewModels
                     return;
                 }
 
+                // the column each member's value goes to: one the table already had under its name, else a new one
+                int existingColumns = table.Columns.Count;
+                var valueColumns = new List<string>();
+
                 foreach (var prop in jsonObject.EnumerateObject())
                 {
                     string columnName = prop.Name?.Trim() ?? "";
@@ -116,9 +120,19 @@ namespace PstSplit.ViewModels
                     }
 
                     columnName = MakeValidAccessIdentifier(columnName);
+
+                    int existing = table.Columns.IndexOf(columnName);
+
+                    if (existing >= 0 && existing < existingColumns && !valueColumns.Contains(table.Columns[existing].ColumnName))
+                    {
+                        valueColumns.Add(table.Columns[existing].ColumnName);
+                        continue;
+                    }
+
                     columnName = MakeUniqueColumnName(table, columnName);
 
                     table.Columns.Add(columnName, typeof(string));
+                    valueColumns.Add(columnName);
                 }
 
                 if (table.Columns.Count == 0)
@@ -132,12 +146,12 @@ namespace PstSplit.ViewModels
 
                 foreach (var prop in jsonObject.EnumerateObject())
                 {
-                    if (columnIndex >= table.Columns.Count)
+                    if (columnIndex >= valueColumns.Count)
                     {
                         break;
                     }
 
-                    row[columnIndex] = JsonElementToString(prop.Value);
+                    row[valueColumns[columnIndex]] = JsonElementToString(prop.Value);
                     columnIndex++;
                 }
 
@@ -374,6 +388,7 @@ namespace PstSplit.ViewModels
                     {
                         try
                         {
+                            accessApp.Quit();
                             System.Runtime.InteropServices.Marshal.FinalReleaseComObject(accessApp);
                         }
                         catch (Exception)

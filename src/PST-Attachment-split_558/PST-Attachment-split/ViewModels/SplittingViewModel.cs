@@ -172,8 +172,14 @@ public partial class SplittingViewModel : ViewModelBase
                     });
                 }
 
+                catch (OperationCanceledException)
+                {
+                    throw;
+                }
                 catch (Exception ex)
                 {
+                    _failedCount++;
+                    PstSplit.loggers.CLogger.GetObject().WriteLog($"ExecuteSplitAsync - {file.FileName} : {ex}", 1103, "ExecuteSplitAsync");
                     int completed = _completedFiles;
 
                     Application.Current?.Dispatcher.Invoke(() =>

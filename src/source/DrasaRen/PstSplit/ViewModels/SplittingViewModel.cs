@@ -43,7 +43,7 @@ namespace PstSplit.ViewModels
                         }
                     }
                 }
-                var workbook = CreateJsonWorkbook(jsonFile, progress, preserveTimezone: false);
+                using var workbook = CreateJsonWorkbook(jsonFile, progress, preserveTimezone: false);
                 ThrowIfStopped();
                 workbook.Save(outputFile, SaveFormat.Xlsx);
             }
@@ -444,7 +444,7 @@ namespace PstSplit.ViewModels
                         }
                     }
                 }
-                var workbook = CreateJsonWorkbook(jsonFile, progress, preserveTimezone: true);
+                using var workbook = CreateJsonWorkbook(jsonFile, progress, preserveTimezone: true);
                 ThrowIfStopped();
                 workbook.Save(outputFile, SaveFormat.Excel97To2003);
             }
