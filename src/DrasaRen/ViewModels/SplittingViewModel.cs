@@ -196,7 +196,6 @@ namespace PstSplit.ViewModels
                            conn))
                 {
                     using (reader = cmd.ExecuteReader())
-
                     while (true)
                     {
                         token.ThrowIfCancellationRequested();
