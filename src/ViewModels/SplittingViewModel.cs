@@ -1,1579 +1,1512 @@
-using PstSplit.Core;
+using Microsoft.Data.Sqlite;
+using PDF_Split_and_Merge.Models;
 using System;
 using System.Collections.Generic;
-using System.Globalization;
+using System.Collections.ObjectModel;
+using System.Data;
+using System.Data.OleDb;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Runtime;
+using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.Json;
-using System.Text.RegularExpressions;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows;
+using Application = System.Windows.Application;
+using RelayCommand = PstSplit.Core.RelayCommand;
+using ViewModelBase = PstSplit.Core.ViewModelBase;
+using Window = System.Windows.Window;
 
-namespace PstSplit.ViewModels;
-
-public partial class SplittingViewModel : ViewModelBase
+namespace PstSplit.ViewModels
 {
-    private void ConvertJsonToSql(
-        string jsonFile,
-        string outputFile,
-        Action<int, int> progress)
+    public partial class SplittingViewModel : ViewModelBase
     {
-        try
+        private CancellationTokenSource _cts;
+        private Task? _processingTask;
+        private List<JsonFile> _selectedFiles;
+        private readonly ObservableCollection<SourceNode> _nodes;
+
+        private const int DemoRowLimit = 10;
+        private bool _isDemoVersion;
+
+        public ObservableCollection<ProcessedFileInfo> ProcessedFiles { get; set; } = new ObservableCollection<ProcessedFileInfo>();
+
+        private string _sessionFolder = "";
+
+        private readonly Dictionary<string, string> _JsonFolders = new Dictionary<string, string>();
+        private int _totalFiles;
+        private int _completedFiles;
+        private int _successCount;
+        private int _failedCount;
+        private bool _isCompleted;
+
+        private string _destinationPath;
+
+        protected bool SetProperty<T>(
+
+      ref T storage,
+
+      T value,
+
+      [CallerMemberName] string propertyName = null)
+
         {
-            ThrowIfStopped();
 
-            string jsonText = File.ReadAllText(
-                jsonFile,
-                new UTF8Encoding(
-                    encoderShouldEmitUTF8Identifier: false,
-                    throwOnInvalidBytes: true));
+            if (Equals(storage, value))
 
-            if (string.IsNullOrWhiteSpace(jsonText))
+                return false;
+
+            storage = value;
+
+            OnPropertyChanged(propertyName);
+
+            return true;
+
+        }
+
+        #region Properties
+
+
+        private bool _isProcessing = true;
+
+
+
+        private bool _isCancelled;
+
+        private string _destinationFolder;
+
+        private int _processedCount;
+
+        private double _progress;
+
+        public double _recordrow = 0;
+
+        private readonly ExportOptions _options;
+
+        private int _yamlCurrentRow;
+
+        private bool updatedRecord = true;
+
+        private string _outputFormat;
+
+        private const int AccessMaximumFieldsPerTable = 255;
+
+        private const int AccessSafeFieldsPerTable = 250;
+
+        private const int AccessMaximumIdentifierLength = 64;
+
+        private const int MdbSafeStringLength = 2000;
+
+        private const int MdbSafeRowSize = 7000;
+
+        private const int MaxMdbTextChunkSize = 4000;
+
+
+        private string _currentFileName = "";
+
+        private string _currentFile = "";
+
+        private string _percentageMSG = "";
+
+        private string _detailCurrentFile = "";
+
+
+        private bool _isIndeterminateProgress = true;
+
+
+        private string _status = "Processing...";
+
+
+        private string _currentFileSize = "";
+
+        private string _currentFileStatus = "";
+
+
+        #endregion
+
+        private IEnumerable<string> ReadJson(string path, CancellationToken token)
+        {
+            int inserted = 0;
+
+            if (path.Contains("access/", StringComparison.OrdinalIgnoreCase))
             {
-                throw new InvalidOperationException(
-                    $"JSON file is empty: {Path.GetFileName(jsonFile)}");
+                using var conn = new OleDbConnection(
+                    $"Provider=Microsoft.ACE.OLEDB.12.0;Data Source={path};");
+
+                conn.Open();
+
+                var tables = conn.GetSchema("Tables");
+
+                // ---------- FIND PRIMARY TABLE ----------
+
+                var tableRow = tables.AsEnumerable()
+
+                    .FirstOrDefault(r =>
+
+                        r["TABLE_TYPE"].ToString() == "TABLE" &&
+                        !r["TABLE_NAME"].ToString().StartsWith("MSys"));
+
+                if (tableRow == null)
+                    yield break;
+
+                string tableName = tableRow["TABLE_NAME"].ToString();
+                string quotedTableName = "[" + tableName.Replace("]", "]]") + "]";   // Access identifier escaping
+
+                // Now check existence
+                using (var checkCmd = new OleDbCommand(
+                    $"SELECT COUNT(*) FROM [{tableName.Replace("]", "]]")}] WHERE 1=0",   // just check table exists
+                    conn))
+                {
+                    // This will throw if table doesn't exist → catch it
+                    try
+                    {
+                        checkCmd.ExecuteScalar();
+                    }
+                    catch
+                    {
+                        yield break;   // table doesn't exist anymore → exit loop gracefully
+                    }
+                }
+
+                var max = 250;
+
+                var columns =
+                                conn.GetSchema("Columns", new[] { null, null, tableName, null }).AsEnumerable()
+                                    .Where(r =>
+                                    r["TABLE_NAME"].ToString() == tableName)
+                                    .OrderBy(r => r["ORDINAL_POSITION"])
+                                    .Take(max);
+
+
+
+                LogMemory("Json count");
+
+                // ---------- GET ROWS ----------
+
+                var sourceClone = new OleDbCommand($@"SELECT * FROM {quotedTableName} WHERE DIR_Number = ?", conn);
+
+                OleDbDataReader reader = null;
+
+                using (sourceClone)
+                using (var cmd = new OleDbCommand(
+                           $"SELECT * FROM [{tableName}] Where DIR_Number=1",
+                           conn))
+                {
+                    using (reader = cmd.ExecuteReader())
+                    while (true)
+                    {
+                        token.ThrowIfCancellationRequested();
+
+                        bool value = false;
+
+                        try
+                        {
+                            value = reader.Read();
+                        }
+                        catch (Exception ex)
+                        {
+                            // The table may have been deleted or the OLEDB connection lost.
+                            // Exit loop gracefully instead of crashing the split process.
+                            PstSplit.loggers.CLogger.GetObject().WriteLog(
+                                $"Read loop could not continue: {ex.Message}",
+                                313,
+                                "ReadJson");
+                            yield break;
+                        }
+
+                        if (!value)
+                            yield break;
+
+
+
+                        var obj = new Dictionary<string, object>();
+
+                        for (int i = 0; i < reader.FieldCount; i++)
+                        {
+                            obj[reader.GetName(i)] =
+                                reader.IsDBNull(i)
+                                ? null
+                                : reader.GetValue(i);
+                        }
+                        foreach (var col in columns)
+                        {
+                            string name = col["COLUMN_NAME"].ToString();
+
+                            object val = reader.IsDBNull(reader.GetOrdinal(name))
+                                            ? null
+                                            : reader.GetValue(reader.GetOrdinal(name));
+
+                            obj[name] = val;
+                        }
+
+
+                        inserted++;
+                        int DIR_Number = Convert.ToInt32(reader["DIR_Number"]);
+                        sourceClone.Parameters.Clear();
+                        sourceClone.Parameters.AddWithValue("DIR_Number", DIR_Number);
+                        using var r = sourceClone.ExecuteReader();
+                        if (r.Read())
+                        {
+                            if (updatedRecord)
+                            {
+                                updatedRecord = false;
+                                yield return JsonSerializer.Serialize(obj,
+                                    new JsonSerializerOptions
+                                    {
+                                        WriteIndented = false
+                                    });
+                                updatedRecord = true;
+                            }
+                        }
+                        token.ThrowIfCancellationRequested();
+                    }
+                }
+
+
+
+
+                yield break;
             }
 
-            JsonDocument document;
+            // =================================================
+            // SQLITE
+            // =================================================
+
+            if (path.Contains("sqlite/", StringComparison.OrdinalIgnoreCase))
+            {
+                if (!File.Exists(path))
+                    yield break;
+
+                using SqliteConnection conn =
+                    new($"Data Source={path};");
+
+                conn.Open();
+
+                // Find first user table
+
+                string tableName;
+
+                using (SqliteCommand tableCmd =
+                       new(@"
+                SELECT name
+                FROM sqlite_master
+                WHERE type='table'
+                AND name NOT LIKE 'sqlite_%'
+                LIMIT 1;",
+                conn))
+                {
+                    object result = tableCmd.ExecuteScalar();
+
+                    if (result == null)
+                        yield break;
+
+                    tableName = result.ToString();
+                }
+
+                string sql = $"SELECT * FROM \"{tableName}\";";
+
+                using SqliteCommand cmd = new(sql, conn);
+
+                using SqliteDataReader reader =
+                    cmd.ExecuteReader();
+
+                while (reader.Read())
+                {
+                    token.ThrowIfCancellationRequested();
+
+                    var obj =
+                        new Dictionary<string, object>();
+
+                    for (int i = 0;
+                         i < reader.FieldCount;
+                         i++)
+                    {
+                        string column =
+                            reader.GetName(i);
+
+                        obj[column] =
+                            reader.IsDBNull(i)
+                            ? null
+                            : reader.GetValue(i);
+                    }
+
+                    yield return JsonSerializer.Serialize(
+                        obj,
+                        new JsonSerializerOptions
+                        {
+                            WriteIndented = false
+                        });
+                }
+
+                yield break;
+            }
+
+            // NORMAL JSON ARRAY
+
+            using var doc =
+                JsonDocument.Parse(File.ReadAllText(path));
+
+            if (doc.RootElement.ValueKind ==
+                JsonValueKind.Array)
+            {
+                foreach (var item in doc.RootElement.EnumerateArray())
+                {
+                    token.ThrowIfCancellationRequested();
+
+                    yield return item.GetRawText();
+                }
+            }
+        }
+
+        private IEnumerable<string> ReadJsonLines(
+      string path,
+      CancellationToken token)
+        {
+            using FileStream fs =
+                new(
+                    path,
+                    FileMode.Open,
+                    FileAccess.Read,
+                    FileShare.ReadWrite);
+
+            using StreamReader reader =
+                new(
+                    fs,
+                    Encoding.UTF8,
+                    true);
+
+            long currentRow = 0;
+
+            while (!reader.EndOfStream)
+            {
+                token.ThrowIfCancellationRequested();
+
+                string line = reader.ReadLine();
+
+                if (_options.SkipBlankLines &&
+                    string.IsNullOrWhiteSpace(line))
+                    continue;
+
+                currentRow++;
+
+                UpdateYamlProgress(currentRow);
+
+                yield return line;
+            }
+        }
+
+
+
+
+
+
+
+        private void UpdateYamlProgress(long currentRow)
+        {
+            _yamlCurrentRow = (int)currentRow;
+        }
+
+        private List<string> ReadHeaderRows(
+      IEnumerator<string> reader,
+      int keepRows)
+        {
+            List<string> rows = new();
+
+            for (int i = 0;
+                 i < keepRows;
+                 i++)
+            {
+                if (!reader.MoveNext())
+                    break;
+
+                rows.Add(reader.Current);
+            }
+
+            return rows;
+        }
+
+        private int CountDataRows(
+      string path,
+      bool hasHeader,
+      int keepRows,
+      CancellationToken token)
+        {
+            int count = 0;
+
+            int headerRows = hasHeader
+                ? keepRows
+                : 0;
+
+            using FileStream fs =
+                new(
+                    path,
+                    FileMode.Open,
+                    FileAccess.Read,
+                    FileShare.ReadWrite);
+
+            using StreamReader reader =
+                new(
+                    fs,
+                    Encoding.UTF8,
+                    true);
+
+            while (!reader.EndOfStream)
+            {
+                token.ThrowIfCancellationRequested();
+
+                reader.ReadLine();
+
+                if (headerRows > 0)
+                {
+                    headerRows--;
+                    continue;
+                }
+
+                count++;
+            }
+
+            return count;
+        }
+
+        private void ThrowIfStopped()
+        {
+            _cts.Token.ThrowIfCancellationRequested();
+        }
+
+
+
+
+
+        #region Properties
+
+        public int TotalFiles => _totalFiles;
+
+        public int CurrentItemCount => ProcessedCount;
+
+        public string StatusMessage => Status;
+
+        public int Row => (int)Recordrow;
+
+        public double ProgressValue => Progress;
+
+        public string DestinationFolder
+        {
+            get => _destinationFolder;
+            set => SetProperty(ref _destinationFolder, value);
+        }
+
+        public bool IsProcessing
+        {
+            get => _isProcessing;
+            set => SetProperty(ref _isProcessing, value);
+        }
+
+        public bool IsCompleted
+        {
+            get => _isCompleted;
+            set => SetProperty(ref _isCompleted, value);
+        }
+
+        public string CurrentFileName
+        {
+            get => _currentFileName;
+            set => SetProperty(ref _currentFileName, value);
+        }
+
+        public string CurrentFile
+        {
+            get => _currentFile;
+            set => SetProperty(ref _currentFile, value);
+        }
+
+        public string PercentageMSG
+        {
+            get => _percentageMSG;
+            set => SetProperty(ref _percentageMSG, value);
+        }
+
+        public string DetailCurrentFile
+        {
+            get => _detailCurrentFile;
+            set => SetProperty(ref _detailCurrentFile, value);
+        }
+
+        public int ProcessedCount
+        {
+            get => _processedCount;
+            set => SetProperty(ref _processedCount, value);
+        }
+
+        public double Progress
+        {
+            get => _progress;
+            set => SetProperty(ref _progress, value);
+        }
+
+        public bool IsIndeterminateProgress
+        {
+            get => _isIndeterminateProgress;
+            set => SetProperty(ref _isIndeterminateProgress, value);
+        }
+
+        public string Status
+        {
+            get => _status;
+            set => SetProperty(ref _status, value);
+        }
+
+        public double Recordrow
+        {
+            get => _recordrow;
+            set => SetProperty(ref _recordrow, value);
+        }
+
+        private int CountItems(SourceNode node)
+        {
+            try
+            {
+                int count = 0;
+
+                if (node.IsSelected)
+                {
+                    count += node.ItemCount;
+                }
+
+                foreach (var child in node.Children)
+                {
+                    count += CountItems(child);
+                }
+
+                return count;
+            }
+            catch (Exception ex)
+            {
+                PstSplit.loggers.CLogger.GetObject().WriteLog(ex.Message, 313,
+                    "CountItems");
+
+                return 0;
+            }
+        }
+
+        public string DestinationPath
+        {
+            get => _destinationPath;
+            set
+            {
+                _destinationPath = value;
+                OnPropertyChanged();
+            }
+        }
+
+        public RelayCommand HomeCommand { get; set; }
+        public RelayCommand OpenDestinationPathCommand { get; set; }
+        public RelayCommand StopCommand { get; set; }
+        public SplittingViewModel(
+    List<JsonFile> selectedFiles,
+    ObservableCollection<SourceNode> nodes,
+    string destinationPath,
+    ExportOptions options)
+        {
+            _selectedFiles = selectedFiles;
+            _nodes = nodes;
+            _destinationPath = destinationPath;
+            _options = options ?? throw new ArgumentNullException(nameof(options));
+
+            OpenDestinationPathCommand = new RelayCommand(OpenDestinationPath);
+
+            HomeCommand = new RelayCommand(o =>
+            {
+                if (System.Windows.MessageBox.Show(
+                    "Do you want to go back to Home?",
+                    ToolDetails.CToolDetails.ToolName,
+                    MessageBoxButton.YesNo,
+                    MessageBoxImage.Question)
+                        == System.Windows.MessageBoxResult.Yes)
+                {
+                    MainViewModel.Instance.CurrentView =
+                        MainViewModel.Instance.HomePage;
+                }
+            });
+
+            StopCommand = new RelayCommand(_ =>
+            {
+                try
+                {
+                    _cts?.Cancel();
+
+                    Application.Current.Dispatcher.Invoke(() =>
+                    {
+                        Status = "Stopping...";
+                        CurrentFileStatus = "Stopping...";
+                    });
+                }
+                catch (Exception ex)
+                {
+                    PstSplit.loggers.CLogger.GetObject().WriteLog(
+                        $"StopCommand : {ex}",
+                        493,
+                        ".ctor");
+                }
+            });
+
+            StartProcess();
+        }
+        #endregion
+
+        #region Processing
+        private async void StartProcess()
+        {
+            if (_processingTask != null &&
+                !_processingTask.IsCompleted)
+            {
+                return;
+            }
+
+            _cts?.Dispose();
+            _cts = new CancellationTokenSource();
+
+            var token = _cts.Token;
 
             try
             {
-                document = JsonDocument.Parse(
-                    jsonText,
-                    new JsonDocumentOptions
-                    {
-                        AllowTrailingCommas = true,
-                        CommentHandling = JsonCommentHandling.Skip
-                    });
-            }
-            catch (JsonException)
-            {
-                string repairedJson = RepairJsonText(jsonText);
+                var license = new LicenseApi.LicenseController(
+                    ToolDetails.CToolDetails.ToolId,
+                    ToolDetails.CToolDetails.ToolName);
 
+                LicenseApi.ToolVersion status =
+                    license.GetLicenceStatus(150000);
+
+                _isDemoVersion =
+                    status == LicenseApi.ToolVersion.Demo;
+
+                if (_isDemoVersion)
+                {
+                    System.Windows.MessageBox.Show(
+                        "Demo version processes only the first 10 records.\nProfessional version processes all records.",
+                        ToolDetails.CToolDetails.ToolTile,
+                        MessageBoxButton.OK,
+                        MessageBoxImage.Information);
+                }
+
+                _totalFiles = _selectedFiles?.Count ?? 0;
+                _completedFiles = 0;
+                _successCount = 0;
+                _failedCount = 0;
+
+                await Application.Current.Dispatcher.InvokeAsync(() =>
+                {
+                    Progress = 0;
+                    ProcessedCount = 0;
+                    Recordrow = 0;
+
+                    IsCompleted = false;
+                    IsProcessing = true;
+                    IsIndeterminateProgress = false;
+
+                    CurrentFileName = string.Empty;
+                    CurrentFileSize = string.Empty;
+                    CurrentFileStatus = string.Empty;
+                    Status = "Preparing...";
+                });
+
+                _processingTask = ProcessFiles(token);
+
+                await _processingTask;
+
+                token.ThrowIfCancellationRequested();
+
+                await Application.Current.Dispatcher.InvokeAsync(() =>
+                {
+                    IsProcessing = false;
+                    IsCompleted = true;
+                    IsIndeterminateProgress = false;
+
+                    Progress = 100;
+
+                    Status =
+                        $"Completed: {_successCount} successful, {_failedCount} failed";
+
+                    CurrentFileStatus = "Completed";
+                });
+
+                System.Windows.MessageBox.Show(
+                    "Process Successfully Completed.",
+                    ToolDetails.CToolDetails.ToolTile,
+                    MessageBoxButton.OK,
+                    MessageBoxImage.Information);
+            }
+            catch (OperationCanceledException)
+            {
+                await Application.Current.Dispatcher.InvokeAsync(() =>
+                {
+                    Status = "Process Stopped";
+                    CurrentFileStatus = "Stopped";
+                    IsProcessing = false;
+                    IsCompleted = true;
+                    IsIndeterminateProgress = false;
+
+                });
+
+                System.Windows.MessageBox.Show(
+                    "Processing cancelled.",
+                    ToolDetails.CToolDetails.ToolTile,
+                    MessageBoxButton.OK,
+                    MessageBoxImage.Information);
+            }
+            catch (Exception ex)
+            {
+                PstSplit.loggers.CLogger.GetObject().WriteLog(
+                    $"StartProcess : {ex}",
+                    601,
+                    nameof(StartProcess));
+
+                await Application.Current.Dispatcher.InvokeAsync(() =>
+                {
+                    Status = "Failed";
+                    IsProcessing = false;
+                    IsCompleted = true;
+                    IsIndeterminateProgress = false;
+                });
+
+                System.Windows.MessageBox.Show(
+                    ex.Message,
+                    ToolDetails.CToolDetails.ToolTile,
+                    MessageBoxButton.OK,
+                    MessageBoxImage.Error);
+            }
+            finally
+            {
                 try
                 {
-                    document = JsonDocument.Parse(
-                        repairedJson,
-                        new JsonDocumentOptions
-                        {
-                            AllowTrailingCommas = true,
-                            CommentHandling = JsonCommentHandling.Skip
-                        });
+                    _processingTask = null;
+
+                    if (_cts != null)
+                    {
+                        _cts.Dispose();
+                        _cts = null;
+                    }
+
+                    GCSettings.LargeObjectHeapCompactionMode =
+                        GCLargeObjectHeapCompactionMode.CompactOnce;
+
+                    GC.Collect(
+                        GC.MaxGeneration,
+                        GCCollectionMode.Forced,
+                        true,
+                        true);
+
+                    GC.WaitForPendingFinalizers();
+
+                    GC.Collect(
+                        GC.MaxGeneration,
+                        GCCollectionMode.Forced,
+                        true,
+                        true);
                 }
-                catch (JsonException repairException)
+                catch (Exception ex)
                 {
-                    throw new InvalidOperationException(
-                        $"Invalid JSON in '{Path.GetFileName(jsonFile)}'. " +
-                        $"Line: {repairException.LineNumber}, " +
-                        $"Position: {repairException.BytePositionInLine}. " +
-                        $"The JSON could not be repaired.",
-                        repairException);
+                    PstSplit.loggers.CLogger.GetObject().WriteLog(
+                        $"StartProcess Cleanup : {ex}",
+                        649,
+                        nameof(StartProcess));
                 }
             }
+        }
 
-            using (document)
+        #endregion
+
+        #region Helpers
+
+        public string CurrentFileSize
+        {
+            get => _currentFileSize;
+            set => SetProperty(ref _currentFileSize, value);
+        }
+
+        public string CurrentFileStatus
+        {
+            get => _currentFileStatus;
+            set => SetProperty(ref _currentFileStatus, value);
+        }
+
+        private void UpdateProgress(
+    ProcessedFileInfo processedFile,
+    string fileName,
+    int currentRow,
+    int totalRows)
+        {
+            try
             {
+                // Safety checks
+                if (currentRow < 0)
+                    currentRow = 0;
+
+                if (totalRows < 0)
+                    totalRows = 0;
+
+                if (totalRows > 0 &&
+                    currentRow > totalRows)
+                {
+                    currentRow = totalRows;
+                }
+
+                Application.Current.Dispatcher.BeginInvoke(() =>
+                {
+                    try
+                    {
+                        processedFile.Recordrow = currentRow;
+
+                        Recordrow = currentRow;
+
+                        CurrentFileName = fileName;
+
+                        // ---------------------------------------------
+                        // Current file progress
+                        // ---------------------------------------------
+
+                        double rowProgress =
+                            totalRows > 0
+                            ? (double)currentRow / totalRows
+                            : 0;
+
+                        rowProgress =
+                            Math.Clamp(
+                                rowProgress,
+                                0,
+                                1);
+
+                        // ---------------------------------------------
+                        // Total files progress
+                        // ---------------------------------------------
+
+                        double overallProgress =
+                            _totalFiles > 0
+                            ? ((_completedFiles + rowProgress) / _totalFiles) * 100
+                            : 0;
+
+                        Progress =
+                            Math.Clamp(
+                                overallProgress,
+                                0,
+                                100);
+
+                        // ---------------------------------------------
+                        // Detailed status
+                        // ---------------------------------------------
+
+                        if (totalRows > 0)
+                        {
+                            double currentFilePercent =
+                                rowProgress * 100;
+
+                            CurrentFileStatus =
+                                $"Processing - {currentRow:N0} / {totalRows:N0}";
+
+                            Status =
+                                $"Processing {fileName} - " +
+                                $"Row {currentRow:N0} of {totalRows:N0} " +
+                                $"({currentFilePercent:0.00}%)";
+                        }
+                        else
+                        {
+                            CurrentFileStatus =
+                                "Processing...";
+
+                            Status =
+                                $"Processing {fileName}...";
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        PstSplit.loggers.CLogger.GetObject().WriteLog(
+                            $"UpdateProgress Dispatcher : {ex}",
+                            1193,
+                            nameof(UpdateProgress));
+                    }
+                });
+            }
+            catch (Exception ex)
+            {
+                PstSplit.loggers.CLogger.GetObject().WriteLog(
+                    $"UpdateProgress : {ex}",
+                    1200,
+                    nameof(UpdateProgress));
+            }
+        }
+
+        private string GetDatabaseExtension()
+        {
+            if (_options.IsSQLite)
+            {
+                return _options.SQLite3 ? ".sqlite3" : _options.SQLite2 ? ".sqlite2" : ".sqlite";
+            }
+
+            return _options.DB3 ? ".db3" : ".db";
+        }
+
+        private string GetOutputDirectoryForFile(JsonFile file)
+        {
+            if (!_options.MaintainFolderTree)
+            {
+                Directory.CreateDirectory(DestinationPath);
+                return DestinationPath;
+            }
+
+            if (string.IsNullOrWhiteSpace(file.SourceRootFolder))
+            {
+                Directory.CreateDirectory(DestinationPath);
+                return DestinationPath;
+            }
+
+            string sourceRoot =
+                Path.GetFullPath(file.SourceRootFolder);
+
+            string filePath =
+                Path.GetFullPath(file.Path);
+
+            string relativeFolder =
+                Path.GetDirectoryName(
+                    Path.GetRelativePath(sourceRoot, filePath));
+
+            if (string.IsNullOrWhiteSpace(relativeFolder) ||
+                relativeFolder == ".")
+            {
+                Directory.CreateDirectory(DestinationPath);
+                return DestinationPath;
+            }
+
+            string outputFolder =
+                Path.Combine(DestinationPath, relativeFolder);
+
+            Directory.CreateDirectory(outputFolder);
+
+            return outputFolder;
+        }
+
+        private JsonConversionResult GetJsonTables(string jsonFile)
+        {
+            var result = new JsonConversionResult();
+
+            try
+            {
+                ThrowIfStopped();
+
+                if (string.IsNullOrWhiteSpace(jsonFile))
+                    return result;
+
+                if (!File.Exists(jsonFile))
+                    return result;
+
+                var fileInfo = new FileInfo(jsonFile);
+
+                if (fileInfo.Length == 0)
+                    return result;
+
+                var documentOptions = new JsonDocumentOptions
+                {
+                    CommentHandling = JsonCommentHandling.Skip,
+                    AllowTrailingCommas = true
+                };
+
+                using FileStream stream =
+                    new(
+                        jsonFile,
+                        FileMode.Open,
+                        FileAccess.Read,
+                        FileShare.Read,
+                        65536,
+                        FileOptions.SequentialScan);
+
+                using JsonDocument document =
+                    JsonDocument.Parse(new StreamReader(stream).ReadToEnd(), documentOptions);
+
                 ThrowIfStopped();
 
                 JsonElement root = document.RootElement;
 
-                List<JsonElement> rows = new();
-                string tableName = "Table";
-
-                try
+                if (root.ValueKind == JsonValueKind.Array)
                 {
-                    if (root.ValueKind == JsonValueKind.Object)
-                    {
-                        if (root.EnumerateObject().Any())
-                        {
-                            rows = FindJsonRows(root, out tableName);
-
-                            if (rows.Count == 0)
-                            {
-                                rows.Add(root);
-                            }
-                        }
-                        else
-                        {
-                            rows.Add(root);
-                        }
-                    }
-                    else if (root.ValueKind == JsonValueKind.Array)
-                    {
-                        if (root.GetArrayLength() == 0)
-                        {
-                            rows.Add(root);
-                        }
-                        else
-                        {
-                            foreach (JsonElement element in root.EnumerateArray())
-                            {
-                                ThrowIfStopped();
-                                rows.Add(element);
-                            }
-                        }
-                    }
-                    else
-                    {
-                        rows.Add(root);
-                    }
+                    ProcessJsonArray("Table", root, null, null, result);
                 }
-                catch (OperationCanceledException)
+                else if (root.ValueKind == JsonValueKind.Object)
                 {
-                    throw;
-                }
-                catch (Exception ex)
-                {
-                    throw new InvalidOperationException(
-                        $"Failed to read JSON records from '{Path.GetFileName(jsonFile)}'.",
-                        ex);
-                }
+                    if (!root.EnumerateObject().Any())
+                        return result;
 
-                if (rows.Count == 0)
-                {
-                    rows.Add(root);
-                }
+                    JsonTable objectTable =
+                        GetOrCreateTable(result, "Table", null);
 
-                if (_isDemoVersion && rows.Count > DemoRowLimit)
-                {
-                    rows = rows.Take(DemoRowLimit).ToList();
-                }
+                    var row =
+                        new Dictionary<string, object>(StringComparer.Ordinal);
 
-                int total = rows.Count;
-
-                List<string> columns = new();
-
-                try
-                {
-                    foreach (JsonElement row in rows)
+                    foreach (JsonProperty property in root.EnumerateObject())
                     {
                         ThrowIfStopped();
 
-                        if (row.ValueKind == JsonValueKind.Object)
+                        try
                         {
-                            foreach (JsonProperty property in row.EnumerateObject())
-                            {
-                                ThrowIfStopped();
-
-                                if (!columns.Contains(property.Name, StringComparer.OrdinalIgnoreCase))
-                                {
-                                    columns.Add(property.Name);
-                                }
-                            }
+                            row[property.Name] =
+                                JsonElementToObject(property.Value);
                         }
-                        else if (!columns.Contains("Value", StringComparer.OrdinalIgnoreCase))
+                        catch (Exception)
                         {
-                            columns.Add("Value");
+                            row[property.Name] = "";
                         }
                     }
 
-                    if (columns.Count == 0)
-                    {
-                        columns.Add("Value");
-                    }
-                }
-                catch (OperationCanceledException)
-                {
-                    throw;
-                }
-                catch (Exception ex)
-                {
-                    throw new InvalidOperationException(
-                        $"Failed to determine JSON columns in '{Path.GetFileName(jsonFile)}'.",
-                        ex);
-                }
-
-                tableName = !string.IsNullOrWhiteSpace(tableName)
-                    ? tableName
-                    : Path.GetFileNameWithoutExtension(jsonFile);
-
-                tableName = EscapeSqlIdentifier(SanitizeSqlIdentifier(tableName));
-
-                string? outputDirectory =
-                    Path.GetDirectoryName(outputFile);
-
-                if (!string.IsNullOrWhiteSpace(outputDirectory))
-                {
-                    Directory.CreateDirectory(outputDirectory);
-                }
-
-                using StreamWriter writer =
-                    new StreamWriter(
-                        outputFile,
-                        false,
-                        new UTF8Encoding(false));
-
-                writer.WriteLine("CREATE DATABASE YourDatabaseName;");
-                writer.WriteLine();
-                writer.WriteLine("USE YourDatabaseName;");
-                writer.WriteLine();
-
-                // A column whose values do not all fit the type its name gives is written as text.
-                HashSet<string> textColumns = new(
-                    columns.Where(column => !rows.All(row => IsSqlValue(row, column))),
-                    StringComparer.OrdinalIgnoreCase);
-
-                writer.WriteLine($"CREATE TABLE {tableName} (");
-
-                for (int i = 0; i < columns.Count; i++)
-                {
-                    ThrowIfStopped();
-
-                    string comma =
-                        i == columns.Count - 1 ? "" : ",";
-
-                    string columnDefinition = textColumns.Contains(columns[i])
-                        ? GetSimpleSqlType(rows, columns[i])
-                        : GetSqlColumnType(columns[i]);
-
-                    writer.WriteLine(
-                        $"    {EscapeSqlIdentifier(columns[i])} {columnDefinition}{comma}");
-                }
-
-                writer.WriteLine(");");
-                writer.WriteLine();
-
-                string insertColumnList = string.Join(
-                    ",",
-                    columns.Select(EscapeSqlIdentifier));
-
-                for (int i = 0; i < rows.Count; i++)
-                {
-                    ThrowIfStopped();
-
-                    JsonElement row = rows[i];
-                    List<string> values = new();
-
-                    try
-                    {
-                        foreach (string column in columns)
-                        {
-                            ThrowIfStopped();
-
-                            JsonElement valueElement =
-                                row.ValueKind == JsonValueKind.Object
-                                    ? FindPropertyValue(row, column)
-                                    : row;
-
-                            values.Add(textColumns.Contains(column)
-                                ? GetSimpleSqlValue(valueElement)
-                                : GetSqlValue(
-                                    valueElement,
-                                    column));
-                        }
-                    }
-                    catch (OperationCanceledException)
-                    {
-                        throw;
-                    }
-                    catch (Exception ex)
-                    {
-                        throw new InvalidOperationException(
-                            $"Failed to convert JSON row {i + 1} in " +
-                            $"'{Path.GetFileName(jsonFile)}'.",
-                            ex);
-                    }
-
-                    writer.WriteLine(
-                        $"INSERT INTO {tableName} " +
-                        $"({insertColumnList}) VALUES " +
-                        $"({string.Join(",", values)});");
-
-                    progress(i + 1, total);
-                }
-
-                writer.Flush();
-            }
-        }
-        catch (OperationCanceledException)
-        {
-            throw;
-        }
-        catch (InvalidOperationException)
-        {
-            throw;
-        }
-        catch (Exception ex)
-        {
-            throw new InvalidOperationException(
-                $"Failed to convert JSON file '{Path.GetFileName(jsonFile)}' to SQL.",
-                ex);
-        }
-    }
-
-    private string GetSqlColumnType(string columnName)
-    {
-        try
-        {
-            if (string.Equals(columnName, "Id", StringComparison.OrdinalIgnoreCase))
-            {
-                return "INT";
-            }
-
-            if (string.Equals(columnName, "Name", StringComparison.OrdinalIgnoreCase))
-            {
-                return "VARCHAR(MAX)";
-            }
-
-            if (string.Equals(columnName, "Department", StringComparison.OrdinalIgnoreCase))
-            {
-                return "VARCHAR(MAX)";
-            }
-
-            if (string.Equals(columnName, "Salary", StringComparison.OrdinalIgnoreCase))
-            {
-                return "INT";
-            }
-
-            if (string.Equals(columnName, "Score", StringComparison.OrdinalIgnoreCase))
-            {
-                return "DECIMAL(18,2)";
-            }
-
-            if (string.Equals(columnName, "Active", StringComparison.OrdinalIgnoreCase))
-            {
-                return "BIT";
-            }
-
-            return "VARCHAR(MAX)";
-        }
-        catch (Exception ex)
-        {
-            throw new InvalidOperationException(
-                $"Failed to determine SQL data type for column '{columnName}'.",
-                ex);
-        }
-    }
-
-    private string GetSqlValue(JsonElement value, string columnName)
-    {
-        try
-        {
-            if (value.ValueKind == JsonValueKind.Null || value.ValueKind == JsonValueKind.Undefined)
-            {
-                return "NULL";
-            }
-
-            if (string.Equals(columnName, "Id", StringComparison.OrdinalIgnoreCase) ||
-                string.Equals(columnName, "Salary", StringComparison.OrdinalIgnoreCase))
-            {
-                if (value.ValueKind == JsonValueKind.Number && value.TryGetInt32(out int intValue))
-                {
-                    return intValue.ToString(CultureInfo.InvariantCulture);
-                }
-
-                if (value.ValueKind == JsonValueKind.String &&
-                    int.TryParse(value.GetString(), NumberStyles.Integer, CultureInfo.InvariantCulture, out int parsed))
-                {
-                    return parsed.ToString(CultureInfo.InvariantCulture);
-                }
-
-                throw new InvalidOperationException($"{columnName} value '{value}' is not a valid INT.");
-            }
-
-            if (string.Equals(columnName, "Score", StringComparison.OrdinalIgnoreCase))
-            {
-                decimal scoreValue;
-
-                if (value.ValueKind == JsonValueKind.Number)
-                {
-                    if (!value.TryGetDecimal(out scoreValue))
-                    {
-                        throw new InvalidOperationException($"Score value '{value}' is not a valid DECIMAL.");
-                    }
-                }
-                else if (value.ValueKind != JsonValueKind.String ||
-                    !decimal.TryParse(value.GetString(), NumberStyles.Number, CultureInfo.InvariantCulture, out scoreValue))
-                {
-                    throw new InvalidOperationException($"Score value '{value}' is not a valid DECIMAL.");
-                }
-
-                return scoreValue.ToString("0.00", CultureInfo.InvariantCulture);
-            }
-
-            if (string.Equals(columnName, "Active", StringComparison.OrdinalIgnoreCase))
-            {
-                if (value.ValueKind == JsonValueKind.True)
-                {
-                    return "1";
-                }
-
-                if (value.ValueKind == JsonValueKind.False)
-                {
-                    return "0";
-                }
-
-                if (value.ValueKind == JsonValueKind.Number && value.TryGetInt32(out int bitValue))
-                {
-                    if (bitValue == 0 || bitValue == 1)
-                    {
-                        return bitValue.ToString(CultureInfo.InvariantCulture);
-                    }
-                }
-
-                if (value.ValueKind == JsonValueKind.String)
-                {
-                    if (bool.TryParse(value.GetString(), out bool boolValue))
-                    {
-                        return boolValue ? "1" : "0";
-                    }
-                }
-
-                throw new InvalidOperationException($"Active value '{value}' is not a valid BIT value.");
-            }
-
-            return GetSimpleSqlValue(value);
-        }
-        catch (Exception ex)
-        {
-            throw new InvalidOperationException(
-                $"Failed to convert column '{columnName}' value to SQL.",
-                ex);
-        }
-    }
-
-    private bool IsSqlValue(JsonElement row, string columnName)
-    {
-        try
-        {
-            GetSqlValue(row.ValueKind == JsonValueKind.Object ? FindPropertyValue(row, columnName) : row, columnName);
-            return true;
-        }
-        catch (InvalidOperationException)
-        {
-            return false;
-        }
-    }
-
-    private string RepairJsonText(string json)
-    {
-        try
-        {
-            ThrowIfStopped();
-
-            string repaired = json.Trim();
-
-            repaired = RepairInvalidLiterals(repaired);
-            repaired = ConvertSingleQuotedStrings(repaired);
-            repaired = QuoteUnquotedPropertyNames(repaired);
-            repaired = RemoveTrailingGarbage(repaired);
-            repaired = RepairJsonStructure(repaired);
-
-            return repaired;
-        }
-        catch (OperationCanceledException)
-        {
-            throw;
-        }
-        catch (Exception ex)
-        {
-            throw new InvalidOperationException(
-                "Failed to repair malformed JSON.",
-                ex);
-        }
-    }
-
-    private string RepairInvalidLiterals(string text)
-    {
-        try
-        {
-            ThrowIfStopped();
-
-            text = Regex.Replace(
-                text,
-                @"(""(?:\\.|[^""\\])*""|'(?:\\.|[^'\\])*')|(?<![A-Za-z0-9_])NaN(?![A-Za-z0-9_])",
-                match => match.Groups[1].Success ? match.Value : "null",
-                RegexOptions.IgnoreCase);
-
-            text = Regex.Replace(
-                text,
-                @"(""(?:\\.|[^""\\])*""|'(?:\\.|[^'\\])*')|(?<![A-Za-z0-9_])-Infinity(?![A-Za-z0-9_])",
-                match => match.Groups[1].Success ? match.Value : "null",
-                RegexOptions.IgnoreCase);
-
-            text = Regex.Replace(
-                text,
-                @"(""(?:\\.|[^""\\])*""|'(?:\\.|[^'\\])*')|(?<![A-Za-z0-9_])Infinity(?![A-Za-z0-9_])",
-                match => match.Groups[1].Success ? match.Value : "null",
-                RegexOptions.IgnoreCase);
-
-            return text;
-        }
-        catch (OperationCanceledException)
-        {
-            throw;
-        }
-        catch (Exception ex)
-        {
-            throw new InvalidOperationException(
-                "Failed to repair invalid JSON numeric values.",
-                ex);
-        }
-    }
-
-    private string ConvertSingleQuotedStrings(string text)
-    {
-        try
-        {
-            ThrowIfStopped();
-
-            StringBuilder sb = new StringBuilder();
-
-            bool inDoubleQuotedString = false;
-            bool inSingleQuotedString = false;
-            bool isEscaped = false;
-
-            for (int i = 0; i < text.Length; i++)
-            {
-                ThrowIfStopped();
-
-                char c = text[i];
-
-                if (inDoubleQuotedString)
-                {
-                    sb.Append(c);
-
-                    if (isEscaped)
-                    {
-                        isEscaped = false;
-                    }
-                    else if (c == '\\')
-                    {
-                        isEscaped = true;
-                    }
-                    else if (c == '"')
-                    {
-                        inDoubleQuotedString = false;
-                    }
-
-                    continue;
-                }
-
-                if (inSingleQuotedString)
-                {
-                    if (isEscaped)
-                    {
-                        if (c == '\'')
-                        {
-                            sb.Append('\'');
-                        }
-                        else if (c == '\\')
-                        {
-                            sb.Append('\\');
-                        }
-                        else if (c == '"')
-                        {
-                            sb.Append("\\\"");
-                        }
-                        else
-                        {
-                            sb.Append('\\');
-                            sb.Append(c);
-                        }
-
-                        isEscaped = false;
-                        continue;
-                    }
-
-                    if (c == '\\')
-                    {
-                        isEscaped = true;
-                        continue;
-                    }
-
-                    if (c == '\'')
-                    {
-                        sb.Append('"');
-                        inSingleQuotedString = false;
-                        continue;
-                    }
-
-                    if (c == '"')
-                    {
-                        sb.Append("\\\"");
-                        continue;
-                    }
-
-                    sb.Append(c);
-                    continue;
-                }
-
-                if (c == '"')
-                {
-                    inDoubleQuotedString = true;
-                    sb.Append(c);
-                    continue;
-                }
-
-                if (c == '\'')
-                {
-                    inSingleQuotedString = true;
-                    sb.Append('"');
-                    continue;
-                }
-
-                sb.Append(c);
-            }
-
-            if (inSingleQuotedString)
-            {
-                sb.Append('"');
-            }
-
-            return sb.ToString();
-        }
-        catch (OperationCanceledException)
-        {
-            throw;
-        }
-        catch (Exception ex)
-        {
-            throw new InvalidOperationException(
-                "Failed to repair single-quoted JSON strings.",
-                ex);
-        }
-    }
-
-    private string QuoteUnquotedPropertyNames(string text)
-    {
-        try
-        {
-            ThrowIfStopped();
-
-            StringBuilder result = new StringBuilder();
-
-            bool inString = false;
-            bool isEscaped = false;
-
-            int index = 0;
-
-            while (index < text.Length)
-            {
-                ThrowIfStopped();
-
-                char current = text[index];
-
-                if (inString)
-                {
-                    result.Append(current);
-
-                    if (isEscaped)
-                    {
-                        isEscaped = false;
-                    }
-                    else if (current == '\\')
-                    {
-                        isEscaped = true;
-                    }
-                    else if (current == '"')
-                    {
-                        inString = false;
-                    }
-
-                    index++;
-                    continue;
-                }
-
-                if (current == '"')
-                {
-                    inString = true;
-
-                    result.Append(current);
-
-                    index++;
-
-                    continue;
-                }
-
-                if (current == '{' || current == ',')
-                {
-                    result.Append(current);
-
-                    index++;
-
-                    while (
-                        index < text.Length &&
-                        char.IsWhiteSpace(text[index]))
-                    {
-                        result.Append(text[index]);
-                        index++;
-                    }
-
-                    int propertyStart = index;
-
-                    if (
-                        index < text.Length &&
-                        (char.IsLetter(text[index]) ||
-                         text[index] == '_'))
-                    {
-                        index++;
-
-                        while (
-                            index < text.Length &&
-                            (char.IsLetterOrDigit(text[index]) ||
-                             text[index] == '_' ||
-                             text[index] == '-'))
-                        {
-                            index++;
-                        }
-
-                        int propertyEnd = index;
-
-                        while (
-                            index < text.Length &&
-                            char.IsWhiteSpace(text[index]))
-                        {
-                            index++;
-                        }
-
-                        if (
-                            index < text.Length &&
-                            text[index] == ':')
-                        {
-                            result.Append('"');
-
-                            result.Append(
-                                text.Substring(
-                                    propertyStart,
-                                    propertyEnd - propertyStart));
-
-                            result.Append('"');
-
-                            for (int i = propertyEnd; i < index; i++)
-                            {
-                                result.Append(text[i]);
-                            }
-
-                            result.Append(':');
-
-                            index++;
-
-                            continue;
-                        }
-                        else
-                        {
-                            result.Append(
-                                text.Substring(
-                                    propertyStart,
-                                    index - propertyStart));
-                        }
-                    }
-
-                    continue;
-                }
-
-                result.Append(current);
-
-                index++;
-            }
-
-            return result.ToString();
-        }
-        catch (OperationCanceledException)
-        {
-            throw;
-        }
-        catch (Exception ex)
-        {
-            throw new InvalidOperationException(
-                "Failed to repair unquoted JSON property names.",
-                ex);
-        }
-    }
-
-    private string RemoveTrailingGarbage(string text)
-    {
-        try
-        {
-            ThrowIfStopped();
-
-            text = text.Trim();
-
-            if (text.Length == 0)
-            {
-                return text;
-            }
-
-            int startIndex = 0;
-
-            while (
-                startIndex < text.Length &&
-                char.IsWhiteSpace(text[startIndex]))
-            {
-                startIndex++;
-            }
-
-            if (startIndex >= text.Length)
-            {
-                return string.Empty;
-            }
-
-            char firstChar = text[startIndex];
-
-            if (firstChar != '{' && firstChar != '[')
-            {
-                return text;
-            }
-
-            Stack<char> stack = new Stack<char>();
-
-            bool inString = false;
-            bool isEscaped = false;
-
-            for (int i = startIndex; i < text.Length; i++)
-            {
-                ThrowIfStopped();
-
-                char c = text[i];
-
-                if (inString)
-                {
-                    if (isEscaped)
-                    {
-                        isEscaped = false;
-                    }
-                    else if (c == '\\')
-                    {
-                        isEscaped = true;
-                    }
-                    else if (c == '"')
-                    {
-                        inString = false;
-                    }
-
-                    continue;
-                }
-
-                if (c == '"')
-                {
-                    inString = true;
-                    continue;
-                }
-
-                if (c == '{')
-                {
-                    stack.Push('}');
-                    continue;
-                }
-
-                if (c == '[')
-                {
-                    stack.Push(']');
-                    continue;
-                }
-
-                if (c == '}' || c == ']')
-                {
-                    if (stack.Count == 0)
-                    {
-                        return text.Substring(0, i);
-                    }
-
-                    if (stack.Peek() == c)
-                    {
-                        stack.Pop();
-
-                        if (stack.Count == 0)
-                        {
-                            return text.Substring(0, i + 1);
-                        }
-                    }
-                }
-            }
-
-            return text;
-        }
-        catch (OperationCanceledException)
-        {
-            throw;
-        }
-        catch (Exception ex)
-        {
-            throw new InvalidOperationException(
-                "Failed to remove trailing JSON content.",
-                ex);
-        }
-    }
-
-    private string RepairJsonStructure(string text)
-    {
-        try
-        {
-            ThrowIfStopped();
-
-            StringBuilder sb = new StringBuilder();
-            Stack<char> stack = new Stack<char>();
-
-            bool inString = false;
-            bool isEscaped = false;
-            bool afterColon = false;
-
-            JsonTokenType previousToken = JsonTokenType.None;
-
-            for (int i = 0; i < text.Length; i++)
-            {
-                ThrowIfStopped();
-
-                char c = text[i];
-
-                if (inString)
-                {
-                    sb.Append(c);
-
-                    if (isEscaped)
-                    {
-                        isEscaped = false;
-                    }
-                    else if (c == '\\')
-                    {
-                        isEscaped = true;
-                    }
-                    else if (c == '"')
-                    {
-                        inString = false;
-
-                        if (afterColon)
-                        {
-                            previousToken = JsonTokenType.Value;
-                            afterColon = false;
-                        }
-                        else
-                        {
-                            previousToken = JsonTokenType.PropertyName;
-                        }
-                    }
-
-                    continue;
-                }
-
-                if (c == '"')
-                {
-                    if (
-                        previousToken == JsonTokenType.Value ||
-                        previousToken == JsonTokenType.PropertyName)
-                    {
-                        int nextIndex = FindNextNonWhiteSpace(text, i + 1);
-
-                        if (nextIndex < text.Length &&
-                            text[nextIndex] != ',' &&
-                            text[nextIndex] != '}' &&
-                            text[nextIndex] != ']')
-                        {
-                            sb.Append(',');
-                        }
-                    }
-
-                    inString = true;
-                    sb.Append(c);
-
-                    int stringEndIndex = FindStringEnd(text, i);
-                    int nextNonWhiteSpace = FindNextNonWhiteSpace(text, stringEndIndex + 1);
-
-                    if (
-                        nextNonWhiteSpace < text.Length &&
-                        text[nextNonWhiteSpace] == ':')
-                    {
-                        previousToken = JsonTokenType.PropertyName;
-                    }
-                    else
-                    {
-                        previousToken = JsonTokenType.Value;
-                    }
-
-                    continue;
-                }
-
-                if (c == '{')
-                {
-                    if (
-                        previousToken == JsonTokenType.Value ||
-                        previousToken == JsonTokenType.PropertyName)
-                    {
-                        int nextIndex = FindNextNonWhiteSpace(text, i);
-
-                        if (nextIndex < text.Length &&
-                            text[nextIndex] != ',' &&
-                            text[nextIndex] != '}' &&
-                            text[nextIndex] != ']')
-                        {
-                            sb.Append(',');
-                        }
-                    }
-
-                    sb.Append(c);
-
-                    stack.Push('}');
-
-                    previousToken = JsonTokenType.OpenObject;
-
-                    continue;
-                }
-
-                if (c == '[')
-                {
-                    if (
-                        previousToken == JsonTokenType.Value ||
-                        previousToken == JsonTokenType.PropertyName)
-                    {
-                        int nextIndex = FindNextNonWhiteSpace(text, i);
-
-                        if (nextIndex < text.Length &&
-                            text[nextIndex] != ',' &&
-                            text[nextIndex] != '}' &&
-                            text[nextIndex] != ']')
-                        {
-                            sb.Append(',');
-                        }
-                    }
-
-                    sb.Append(c);
-
-                    stack.Push(']');
-
-                    previousToken = JsonTokenType.OpenArray;
-
-                    continue;
-                }
-
-                if (c == ':')
-                {
-                    sb.Append(c);
-
-                    afterColon = true;
-
-                    previousToken = JsonTokenType.Colon;
-
-                    continue;
-                }
-
-                if (c == ',')
-                {
-                    sb.Append(c);
-
-                    previousToken = JsonTokenType.Comma;
-
-                    afterColon = true;
-
-                    continue;
-                }
-
-                if (c == '}')
-                {
-                    if (stack.Count > 0 && stack.Peek() == '}')
-                    {
-                        sb.Append(c);
-
-                        stack.Pop();
-
-                        previousToken = JsonTokenType.CloseObject;
-                    }
-
-                    continue;
-                }
-
-                if (c == ']')
-                {
-                    if (stack.Count > 0 && stack.Peek() == ']')
-                    {
-                        sb.Append(c);
-
-                        stack.Pop();
-
-                        previousToken = JsonTokenType.CloseArray;
-                    }
-
-                    continue;
-                }
-
-                if (char.IsWhiteSpace(c))
-                {
-                    sb.Append(c);
-                    continue;
-                }
-
-                if (
-                    c == '-' ||
-                    char.IsDigit(c) ||
-                    c == 't' ||
-                    c == 'f' ||
-                    c == 'n')
-                {
-                    int primitiveEnd = FindPrimitiveEnd(text, i);
-
-                    string primitive = text.Substring(
-                        i,
-                        primitiveEnd - i);
-
-                    if (previousToken == JsonTokenType.Value)
-                    {
-                        int nextIndex = FindNextNonWhiteSpace(text, i);
-
-                        if (nextIndex < text.Length &&
-                            text[nextIndex] != ',' &&
-                            text[nextIndex] != '}' &&
-                            text[nextIndex] != ']')
-                        {
-                            sb.Append(',');
-                        }
-                    }
-
-                    sb.Append(primitive);
-
-                    previousToken = JsonTokenType.Value;
-                    afterColon = false;
-
-                    i = primitiveEnd - 1;
-
-                    continue;
-                }
-
-                sb.Append(c);
-            }
-
-            if (inString)
-            {
-                sb.Append('"');
-            }
-
-            while (stack.Count > 0)
-            {
-                sb.Append(stack.Pop());
-            }
-
-            string repaired = sb.ToString();
-
-            repaired = RemoveTrailingCommas(repaired);
-
-            return repaired;
-        }
-        catch (OperationCanceledException)
-        {
-            throw;
-        }
-        catch (Exception ex)
-        {
-            throw new InvalidOperationException(
-                "Failed to repair JSON structure.",
-                ex);
-        }
-    }
-
-    private string RemoveTrailingCommas(string text)
-    {
-        try
-        {
-            ThrowIfStopped();
-
-            StringBuilder sb = new StringBuilder();
-
-            bool inString = false;
-            bool isEscaped = false;
-
-            for (int i = 0; i < text.Length; i++)
-            {
-                ThrowIfStopped();
-
-                char c = text[i];
-
-                if (inString)
-                {
-                    sb.Append(c);
-
-                    if (isEscaped)
-                    {
-                        isEscaped = false;
-                    }
-                    else if (c == '\\')
-                    {
-                        isEscaped = true;
-                    }
-                    else if (c == '"')
-                    {
-                        inString = false;
-                    }
-
-                    continue;
-                }
-
-                if (c == '"')
-                {
-                    inString = true;
-                    sb.Append(c);
-                    continue;
-                }
-
-                if (c == ',')
-                {
-                    int nextIndex = FindNextNonWhiteSpace(text, i + 1);
-
-                    if (
-                        nextIndex < text.Length &&
-                        (text[nextIndex] == '}' || text[nextIndex] == ']'))
-                    {
-                        continue;
-                    }
-                }
-
-                sb.Append(c);
-            }
-
-            return sb.ToString();
-        }
-        catch (OperationCanceledException)
-        {
-            throw;
-        }
-        catch (Exception ex)
-        {
-            throw new InvalidOperationException(
-                "Failed to remove trailing JSON commas.",
-                ex);
-        }
-    }
-
-    private int FindNextNonWhiteSpace(string text, int start)
-    {
-        try
-        {
-            ThrowIfStopped();
-
-            int index = start;
-
-            while (
-                index < text.Length &&
-                char.IsWhiteSpace(text[index]))
-            {
-                index++;
-            }
-
-            return index;
-        }
-        catch (OperationCanceledException)
-        {
-            throw;
-        }
-        catch (Exception ex)
-        {
-            throw new InvalidOperationException(
-                "Failed to inspect JSON structure.",
-                ex);
-        }
-    }
-
-    private int FindStringEnd(string text, int start)
-    {
-        try
-        {
-            ThrowIfStopped();
-
-            bool isEscaped = false;
-
-            for (int i = start + 1; i < text.Length; i++)
-            {
-                ThrowIfStopped();
-
-                char c = text[i];
-
-                if (isEscaped)
-                {
-                    isEscaped = false;
-                }
-                else if (c == '\\')
-                {
-                    isEscaped = true;
-                }
-                else if (c == '"')
-                {
-                    return i;
-                }
-            }
-
-            return text.Length - 1;
-        }
-        catch (OperationCanceledException)
-        {
-            throw;
-        }
-        catch (Exception ex)
-        {
-            throw new InvalidOperationException(
-                "Failed to find JSON string boundary.",
-                ex);
-        }
-    }
-
-    private int FindPrimitiveEnd(string text, int start)
-    {
-        try
-        {
-            ThrowIfStopped();
-
-            int index = start;
-
-            while (index < text.Length)
-            {
-                ThrowIfStopped();
-
-                char c = text[index];
-
-                if (
-                    c == ',' ||
-                    c == '}' ||
-                    c == ']' ||
-                    char.IsWhiteSpace(c))
-                {
-                    break;
-                }
-
-                index++;
-            }
-
-            return index;
-        }
-        catch (OperationCanceledException)
-        {
-            throw;
-        }
-        catch (Exception ex)
-        {
-            throw new InvalidOperationException(
-                "Failed to find JSON primitive boundary.",
-                ex);
-        }
-    }
-
-    private List<JsonElement> FindJsonRows(
-    JsonElement element,
-    out string tableName)
-    {
-        try
-        {
-            tableName = null;
-
-            // Case 1: Root itself is the array
-            if (element.ValueKind == JsonValueKind.Array)
-            {
-                var directRows = element.EnumerateArray()
-                    .Where(x => x.ValueKind == JsonValueKind.Object)
-                    .ToList();
-
-                if (directRows.Count > 0)
-                    return directRows;
-
-                foreach (var item in element.EnumerateArray())
-                {
-                    if (item.ValueKind == JsonValueKind.Object)
-                    {
-                        var nested = FindJsonRows(item, out var nestedName);
-
-                        if (nested.Count > 0)
-                        {
-                            tableName = nestedName;
-                            return nested;
-                        }
-                    }
-                }
-            }
-
-            // Case 2: Root is object
-            if (element.ValueKind == JsonValueKind.Object)
-            {
-                // Direct array property first
-                foreach (var property in element.EnumerateObject())
-                {
-                    if (property.Value.ValueKind == JsonValueKind.Array)
-                    {
-                        var rows = property.Value.EnumerateArray()
-                            .Where(x => x.ValueKind == JsonValueKind.Object)
-                            .ToList();
-
-                        if (rows.Count > 0)
-                        {
-                            tableName = property.Name;
-                            return rows;
-                        }
-                    }
-                }
-
-                // Recursively search nested objects
-                foreach (var property in element.EnumerateObject())
-                {
-                    if (property.Value.ValueKind == JsonValueKind.Object)
-                    {
-                        var nested = FindJsonRows(property.Value, out var nestedName);
-
-                        if (nested.Count > 0)
-                        {
-                            tableName =
-                                string.IsNullOrWhiteSpace(nestedName)
-                                    ? property.Name
-                                    : nestedName;
-
-                            return nested;
-                        }
-                    }
-                }
-
-                if (element.EnumerateObject().Any())
-                {
-                    return new List<JsonElement> { element };
-                }
-            }
-
-            return new List<JsonElement>();
-        }
-        catch (Exception)
-        {
-            throw;
-        }
-    }
-    private string GetSimpleSqlType(
-        List<JsonElement> rows,
-        string columnName)
-    {
-        try
-        {
-            return "VARCHAR(MAX)";
-        }
-        catch (Exception)
-        {
-            throw;
-        }
-    }
-    private string GetSimpleSqlValue(
-        JsonElement value)
-    {
-        try
-        {
-            switch (value.ValueKind)
-            {
-                case JsonValueKind.Undefined:
-                case JsonValueKind.Null:
-                    return "NULL";
-
-                case JsonValueKind.String:
-                    string strValue =
-                        value.GetString() ?? "";
-
-                    return "'" +
-                        strValue.Replace("'", "''") +
-                        "'";
-
-                case JsonValueKind.Number:
-                    return "'" +
-                        value.GetRawText()
-                             .Replace("'", "''") +
-                        "'";
-
-                case JsonValueKind.True:
-                    return "'true'";
-
-                case JsonValueKind.False:
-                    return "'false'";
-
-                case JsonValueKind.Object:
-                case JsonValueKind.Array:
-                    string jsonValue =
-                        value.GetRawText();
-
-                    return "'" +
-                        jsonValue.Replace("'", "''") +
-                        "'";
-
-                default:
-                    string fallback =
-                        value.ToString() ?? "";
-
-                    return "'" +
-                        fallback.Replace("'", "''") +
-                        "'";
-            }
-        }
-        catch (Exception)
-        {
-            throw;
-        }
-    }
-    private JsonElement FindPropertyValue(
-        JsonElement row,
-        string propertyName)
-    {
-        try
-        {
-            if (row.ValueKind != JsonValueKind.Object)
-            {
-                return default;
-            }
-
-            foreach (JsonProperty property in
-                     row.EnumerateObject())
-            {
-                if (property.Name.Equals(
-                        propertyName,
-                        StringComparison.OrdinalIgnoreCase))
-                {
-                    return property.Value;
-                }
-            }
-
-            return default;
-        }
-        catch (Exception)
-        {
-            throw;
-        }
-    }
-    private string EscapeSqlIdentifier(string value)
-    {
-        try
-        {
-            return "[" + value.Replace("]", "]]") + "]";
-        }
-        catch (Exception)
-        {
-            throw;
-        }
-    }
-    private string SanitizeSqlIdentifier(string value)
-    {
-        try
-        {
-            if (string.IsNullOrWhiteSpace(value))
-            {
-                return "JsonTable";
-            }
-
-            StringBuilder sb = new StringBuilder();
-
-            foreach (char c in value)
-            {
-                if (char.IsLetterOrDigit(c) ||
-                    c == '_')
-                {
-                    sb.Append(c);
+                    if (row.Count > 0)
+                        objectTable.Rows.Add(row);
                 }
                 else
                 {
-                    sb.Append('_');
+                    JsonTable valueTable =
+                        GetOrCreateTable(result, "Table", null);
+
+                    var row =
+                        new Dictionary<string, object>(StringComparer.Ordinal);
+
+                    row["Value"] = JsonElementToObject(root);
+
+                    valueTable.Rows.Add(row);
+                }
+
+                ThrowIfStopped();
+
+                foreach (JsonTable table in result.Tables)
+                {
+                    ThrowIfStopped();
+                }
+
+                return result;
+            }
+            catch (OperationCanceledException)
+            {
+                throw;
+            }
+            catch (JsonException ex)
+            {
+                PstSplit.loggers.CLogger.GetObject().WriteLog($"GetJsonTables - {Path.GetFileName(jsonFile)} : {ex}", 313, "GetJsonTables");
+                return result;
+            }
+            catch (UnauthorizedAccessException ex)
+            {
+                PstSplit.loggers.CLogger.GetObject().WriteLog($"GetJsonTables - {Path.GetFileName(jsonFile)} : {ex}", 313, "GetJsonTables");
+                return result;
+            }
+            catch (IOException ex)
+            {
+                PstSplit.loggers.CLogger.GetObject().WriteLog($"GetJsonTables - {Path.GetFileName(jsonFile)} : {ex}", 313, "GetJsonTables");
+                return result;
+            }
+            catch (Exception ex)
+            {
+                PstSplit.loggers.CLogger.GetObject().WriteLog($"GetJsonTables - {Path.GetFileName(jsonFile)} : {ex}", 313, "GetJsonTables");
+                return result;
+            }
+        }
+
+        private void ProcessRootObject(
+            JsonElement root,
+            JsonConversionResult result)
+        {
+            ThrowIfStopped();
+
+            foreach (JsonProperty property in root.EnumerateObject())
+            {
+                ThrowIfStopped();
+
+                if (property.Value.ValueKind == JsonValueKind.Array)
+                {
+                    ProcessJsonArray(property.Name, property.Value, null, null, result);
+                }
+                else if (property.Value.ValueKind == JsonValueKind.Object)
+                {
+                    ProcessJsonObject(property.Name, property.Value, null, null, result);
                 }
             }
 
-            string result = sb.ToString();
+            List<JsonProperty> scalarProperties =
+                root.EnumerateObject()
+                    .Where(x =>
+                        x.Value.ValueKind != JsonValueKind.Array &&
+                        x.Value.ValueKind != JsonValueKind.Object)
+                    .ToList();
 
-            if (string.IsNullOrWhiteSpace(result))
+            if (scalarProperties.Count > 0)
             {
-                result = "JsonTable";
-            }
+                JsonTable table =
+                    GetOrCreateTable(result, "Table", null);
 
-            if (char.IsDigit(result[0]))
-            {
-                result = "_" + result;
-            }
+                var row =
+                    new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
 
-            return result;
+                foreach (JsonProperty property in scalarProperties)
+                {
+                    row[property.Name] =
+                        JsonElementToObject(property.Value);
+                }
+
+                table.Rows.Add(row);
+            }
         }
-        catch (Exception)
+
+        private void ProcessJsonArray(
+            string tableName,
+            JsonElement array,
+            string parentTable,
+            int? parentId,
+            JsonConversionResult result)
         {
-            throw;
+            try
+            {
+                ThrowIfStopped();
+
+                if (array.ValueKind != JsonValueKind.Array ||
+                    array.GetArrayLength() == 0)
+                    return;
+
+                JsonTable table =
+                    GetOrCreateTable(result, tableName, parentTable);
+
+                foreach (JsonElement item in array.EnumerateArray())
+                {
+                    ThrowIfStopped();
+
+                    int rowIndex = table.Rows.Count;
+
+                    var row =
+                        new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+
+                    if (!string.IsNullOrWhiteSpace(parentTable) &&
+                        parentId.HasValue)
+                    {
+                        row[parentTable + "_Id"] = parentId.Value;
+                    }
+
+                    if (item.ValueKind == JsonValueKind.Object)
+                    {
+                        foreach (JsonProperty property in item.EnumerateObject())
+                        {
+                            ThrowIfStopped();
+
+                            if (property.Value.ValueKind == JsonValueKind.Array)
+                            {
+                                ProcessJsonArray(property.Name, property.Value, table.Name, rowIndex, result);
+                            }
+                            else if (property.Value.ValueKind == JsonValueKind.Object)
+                            {
+                                ProcessJsonObject(property.Name, property.Value, table.Name, rowIndex, result);
+                            }
+                            else
+                            {
+                                row[property.Name] =
+                                    JsonElementToObject(property.Value);
+                            }
+                        }
+
+                        table.Rows.Add(row);
+                    }
+                    else if (item.ValueKind == JsonValueKind.Array)
+                    {
+                        row[tableName + "_Text"] = item.GetRawText();
+                        table.Rows.Add(row);
+                    }
+                    else
+                    {
+                        row[tableName + "_Text"] = JsonElementToObject(item);
+                        table.Rows.Add(row);
+                    }
+                }
+            }
+            catch (OperationCanceledException)
+            {
+                throw;
+            }
+            catch (Exception ex)
+            {
+                throw new InvalidOperationException(
+                    "Failed to process JSON array '" + tableName + "'.",
+                    ex);
+            }
         }
+
+        private void ProcessJsonObject(
+            string tableName,
+            JsonElement element,
+            string parentTable,
+            int? parentId,
+            JsonConversionResult result)
+        {
+            try
+            {
+                ThrowIfStopped();
+
+                if (element.ValueKind != JsonValueKind.Object)
+                    return;
+
+                JsonTable table =
+                    GetOrCreateTable(result, tableName, parentTable);
+
+                int rowIndex = table.Rows.Count;
+
+                var row =
+                    new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+
+                if (!string.IsNullOrWhiteSpace(parentTable) &&
+                    parentId.HasValue)
+                {
+                    row[parentTable + "_Id"] = parentId.Value;
+                }
+
+                foreach (JsonProperty property in element.EnumerateObject())
+                {
+                    ThrowIfStopped();
+
+                    if (property.Value.ValueKind == JsonValueKind.Array)
+                    {
+                        ProcessJsonArray(property.Name, property.Value, table.Name, rowIndex, result);
+                    }
+                    else if (property.Value.ValueKind == JsonValueKind.Object)
+                    {
+                        ProcessJsonObject(property.Name, property.Value, table.Name, rowIndex, result);
+                    }
+                    else
+                    {
+                        row[property.Name] =
+                            JsonElementToObject(property.Value);
+                    }
+                }
+
+                table.Rows.Add(row);
+            }
+            catch (OperationCanceledException)
+            {
+                throw;
+            }
+            catch (Exception ex)
+            {
+                throw new InvalidOperationException(
+                    "Failed to process JSON object '" + tableName + "'.",
+                    ex);
+            }
+        }
+
+        private JsonTable GetOrCreateTable(
+            JsonConversionResult result,
+            string tableName,
+            string parentTable)
+        {
+            ThrowIfStopped();
+
+            JsonTable existing =
+                result.Tables.FirstOrDefault(x =>
+                    string.Equals(x.Name, tableName, StringComparison.OrdinalIgnoreCase) &&
+                    string.Equals(x.ParentTable, parentTable, StringComparison.OrdinalIgnoreCase));
+
+            if (existing != null)
+                return existing;
+
+            string finalName = tableName;
+
+            if (result.Tables.Any(x =>
+                    string.Equals(x.Name, finalName, StringComparison.OrdinalIgnoreCase)) &&
+                !string.IsNullOrWhiteSpace(parentTable))
+            {
+                finalName = parentTable + "_" + tableName;
+
+                int suffix = 2;
+
+                while (result.Tables.Any(x =>
+                           string.Equals(x.Name, finalName, StringComparison.OrdinalIgnoreCase)))
+                {
+                    finalName = parentTable + "_" + tableName + "_" + suffix.ToString();
+                    suffix++;
+                }
+            }
+
+            var table = new JsonTable
+            {
+                Name = finalName,
+                ParentTable = parentTable
+            };
+
+            result.Tables.Add(table);
+
+            return table;
+        }
+
+        private object JsonElementToObject(JsonElement element)
+        {
+            ThrowIfStopped();
+
+            switch (element.ValueKind)
+            {
+                case JsonValueKind.String:
+                    return element.GetString();
+
+                case JsonValueKind.Number:
+                    {
+                        if (element.TryGetInt64(out long longValue))
+                            return longValue;
+
+                        if (element.TryGetDecimal(out decimal decimalValue))
+                            return decimalValue;
+
+                        if (element.TryGetDouble(out double doubleValue))
+                            return doubleValue;
+
+                        return element.GetRawText();
+                    }
+
+                case JsonValueKind.True:
+                    return true;
+
+                case JsonValueKind.False:
+                    return false;
+
+                case JsonValueKind.Null:
+                    return null;
+
+                case JsonValueKind.Object:
+                case JsonValueKind.Array:
+                    return element.GetRawText();
+
+                default:
+                    return element.GetRawText();
+            }
+        }
+
+        private void UpdateRecordCount(
+            string fileName,
+            int count)
+        {
+            Application.Current.Dispatcher.Invoke(() =>
+            {
+                var item = ProcessedFiles.FirstOrDefault(x =>
+
+                    x.FileName.Equals(
+                        fileName,
+                        StringComparison.OrdinalIgnoreCase));
+
+                if (item != null)
+                {
+                    item.Recordrow = count;
+                }
+            });
+        }
+
+        private string GetFileSize(string path)
+        {
+            if (!File.Exists(path))
+                return "";
+
+            var fi = new FileInfo(path);
+
+            if (fi.Length < 1024)
+                return $"{fi.Length} Bytes";
+
+            if (fi.Length < 1048576)
+                return $"{fi.Length / 1024.0:0.00} KB";
+
+            return
+                $"{fi.Length / 1048576.0:0.00} MB";
+        }
+
+        private static void LogMemory(string message)
+        {
+            var gcBytes = GC.GetTotalMemory(false);
+
+            using var process = Process.GetCurrentProcess();
+
+            var workingSet = process.WorkingSet64;
+            var privateBytes = process.PrivateMemorySize64;
+        }
+
+        private void ReleaseProcessingMemory()
+        {
+            try
+            {
+                Application.Current.Dispatcher.Invoke(() =>
+                {
+                    ProcessedFiles.Clear();
+                });
+
+                CurrentFileName = string.Empty;
+                CurrentFileSize = string.Empty;
+                CurrentFileStatus = string.Empty;
+
+                _processingTask = null;
+
+                _cts?.Dispose();
+                _cts = null;
+
+                GC.Collect(
+                    GC.MaxGeneration,
+                    GCCollectionMode.Forced,
+                    true,
+                    true);
+
+                GC.WaitForPendingFinalizers();
+
+                GC.Collect(
+                    GC.MaxGeneration,
+                    GCCollectionMode.Forced,
+                    true,
+                    true);
+
+                GC.WaitForPendingFinalizers();
+
+            }
+            catch (Exception ex)
+            {
+                PstSplit.loggers.CLogger.GetObject().WriteLog(
+                    $"ReleaseProcessingMemory : {ex}",
+                    450,
+                    nameof(ReleaseProcessingMemory));
+            }
+        }
+
+        private void OpenDestinationPath(object obj)
+        {
+            try
+            {
+                string folder;
+
+                if (!string.IsNullOrWhiteSpace(_sessionFolder) &&
+                    Directory.Exists(_sessionFolder))
+                {
+                    folder = _sessionFolder;
+                }
+                else
+                {
+                    folder = DestinationPath;
+
+                    if (!Directory.Exists(folder))
+                    {
+                        Directory.CreateDirectory(folder);
+                    }
+                }
+
+                Process.Start(
+                    new ProcessStartInfo
+                    {
+                        FileName = folder,
+                        UseShellExecute = true
+                    });
+            }
+            catch (Exception ex)
+            {
+                System.Windows.MessageBox.Show(
+                    "Unable to open destination path.\n" +
+                    ex.Message,
+                    ToolDetails.CToolDetails.ToolTile,
+                    MessageBoxButton.OK,
+                    MessageBoxImage.Information);
+            }
+        }
+        #endregion
     }
 }
