@@ -8,32 +8,32 @@ namespace PstSplit.ViewModels
 {
     public partial class SplittingViewModel : Core.ViewModelBase
     {
-        private sealed partial class bx : IEnumerable<string>, IEnumerable, IEnumerator<string>, IEnumerator, IDisposable
+        private sealed partial class MultiLineRecordIterator : IEnumerable<string>, IEnumerable, IEnumerator<string>, IEnumerator, IDisposable
         {
             bool IEnumerator.MoveNext()
             {
                 bool handled = false;
                 try
                 {
-                    switch (om)
+                    switch (_state)
                     {
                         case 0:
-                            om = -1;
-                            ot = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-                            om = -3;
-                            ou = new StreamReader(ot, System.Text.Encoding.UTF8, detectEncodingFromByteOrderMarks: true);
-                            om = -4;
-                            ov = new System.Text.StringBuilder();
-                            ow = false;
+                            _state = -1;
+                            _stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+                            _state = -3;
+                            _reader = new StreamReader(_stream, System.Text.Encoding.UTF8, detectEncodingFromByteOrderMarks: true);
+                            _state = -4;
+                            _recordBuilder = new System.Text.StringBuilder();
+                            _insideQuotes = false;
                             break;
                         case 1:
-                            om = -4;
-                            ov.Clear();
+                            _state = -4;
+                            _recordBuilder.Clear();
                             break;
                         case 2:
-                            om = -4;
-                            oy();
-                            ox();
+                            _state = -4;
+                            DisposeReader();
+                            DisposeStream();
                             handled = true;
                             return false;
                         default:
@@ -41,21 +41,21 @@ namespace PstSplit.ViewModels
                             return false;
                     }
 
-                    while (!ou.EndOfStream)
+                    while (!_reader.EndOfStream)
                     {
                         token.ThrowIfCancellationRequested();
-                        string line = ou.ReadLine();
+                        string line = _reader.ReadLine();
                         if (line == null)
                         {
                             continue;
                         }
 
-                        if (ov.Length > 0)
+                        if (_recordBuilder.Length > 0)
                         {
-                            ov.AppendLine();
+                            _recordBuilder.AppendLine();
                         }
 
-                        ov.Append(line);
+                        _recordBuilder.Append(line);
                         for (int i = 0; i < line.Length; i++)
                         {
                             if (line[i] == '"')
@@ -66,32 +66,32 @@ namespace PstSplit.ViewModels
                                 }
                                 else
                                 {
-                                    ow = !ow;
+                                    _insideQuotes = !_insideQuotes;
                                 }
                             }
                         }
 
-                        if (ow)
+                        if (_insideQuotes)
                         {
                             continue;
                         }
 
-                        oo = ov.ToString();
-                        om = 1;
+                        _current = _recordBuilder.ToString();
+                        _state = 1;
                         handled = true;
                         return true;
                     }
 
-                    if (ov.Length > 0)
+                    if (_recordBuilder.Length > 0)
                     {
-                        oo = ov.ToString();
-                        om = 2;
+                        _current = _recordBuilder.ToString();
+                        _state = 2;
                         handled = true;
                         return true;
                     }
 
-                    oy();
-                    ox();
+                    DisposeReader();
+                    DisposeStream();
                     handled = true;
                     return false;
                 }
@@ -104,21 +104,21 @@ namespace PstSplit.ViewModels
                 }
             }
 
-            private void ox()
+            private void DisposeStream()
             {
-                om = -1;
-                if (ot != null)
+                _state = -1;
+                if (_stream != null)
                 {
-                    ot.Dispose();
+                    _stream.Dispose();
                 }
             }
 
-            private void oy()
+            private void DisposeReader()
             {
-                om = -3;
-                if (ou != null)
+                _state = -3;
+                if (_reader != null)
                 {
-                    ou.Dispose();
+                    _reader.Dispose();
                 }
             }
 
@@ -127,7 +127,7 @@ namespace PstSplit.ViewModels
                 [DebuggerHidden]
                 get
                 {
-                    return oo;
+                    return _current;
                 }
             }
 
@@ -142,26 +142,26 @@ namespace PstSplit.ViewModels
                 [DebuggerHidden]
                 get
                 {
-                    return oo;
+                    return _current;
                 }
             }
 
             [DebuggerHidden]
             IEnumerator<string> IEnumerable<string>.GetEnumerator()
             {
-                SplittingViewModel.bx enumerator;
-                if (om == -2 && op == Environment.CurrentManagedThreadId)
+                SplittingViewModel.MultiLineRecordIterator enumerator;
+                if (_state == -2 && _initialThreadId == Environment.CurrentManagedThreadId)
                 {
-                    om = 0;
+                    _state = 0;
                     enumerator = this;
                 }
                 else
                 {
-                    enumerator = new SplittingViewModel.bx(0);
+                    enumerator = new SplittingViewModel.MultiLineRecordIterator(0);
                 }
 
-                enumerator.path = oq;
-                enumerator.token = os;
+                enumerator.path = pathArgument;
+                enumerator.token = tokenArgument;
                 return enumerator;
             }
 
@@ -172,52 +172,52 @@ namespace PstSplit.ViewModels
             }
         }
 
-        private sealed partial class bx
+        private sealed partial class MultiLineRecordIterator
         {
-            private int om;
+            private int _state;
 
-            private string oo;
+            private string _current;
 
-            private readonly int op;
+            private readonly int _initialThreadId;
 
-            public string oq;
+            public string pathArgument;
 
-            public CancellationToken os;
+            public CancellationToken tokenArgument;
 
-            private FileStream ot;
+            private FileStream _stream;
 
-            private StreamReader ou;
+            private StreamReader _reader;
 
-            private System.Text.StringBuilder ov;
+            private System.Text.StringBuilder _recordBuilder;
 
-            private bool ow;
+            private bool _insideQuotes;
 
             private string path;
 
             private CancellationToken token;
 
-            public bx(int state)
+            public MultiLineRecordIterator(int state)
             {
-                om = state;
-                op = Environment.CurrentManagedThreadId;
+                _state = state;
+                _initialThreadId = Environment.CurrentManagedThreadId;
             }
 
             void IDisposable.Dispose()
             {
-                int state = om;
+                int state = _state;
                 if (state == -3)
                 {
-                    ox();
+                    DisposeStream();
                 }
                 else if (state == -4 || state == 1 || state == 2)
                 {
                     try
                     {
-                        oy();
+                        DisposeReader();
                     }
                     finally
                     {
-                        ox();
+                        DisposeStream();
                     }
                 }
             }
