@@ -223,11 +223,11 @@ namespace PstSplit.ViewModels
             }
         }
 
-        private static class bt
+        private static class DynamicCallSites
         {
-            public static System.Runtime.CompilerServices.CallSite<Action<System.Runtime.CompilerServices.CallSite, object, string>> my;
+            public static System.Runtime.CompilerServices.CallSite<Action<System.Runtime.CompilerServices.CallSite, object, string>> StringArgumentCall;
 
-            public static System.Runtime.CompilerServices.CallSite<Action<System.Runtime.CompilerServices.CallSite, object>> mz;
+            public static System.Runtime.CompilerServices.CallSite<Action<System.Runtime.CompilerServices.CallSite, object>> NoArgumentCall;
         }
 
         private enum JsonTokenType
