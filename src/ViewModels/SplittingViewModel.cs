@@ -171,14 +171,12 @@ namespace PstSplit.ViewModels
                     }
                 }
 
-                var max = 250;
-
                 var columns =
                                 conn.GetSchema("Columns", new[] { null, null, tableName, null }).AsEnumerable()
                                     .Where(r =>
                                     r["TABLE_NAME"].ToString() == tableName)
                                     .OrderBy(r => r["ORDINAL_POSITION"])
-                                    .Take(max);
+                                    .Take(AccessSafeFieldsPerTable);
 
 
 
