@@ -184,11 +184,11 @@ namespace PstSplit.ViewModels
 
                 // ---------- GET ROWS ----------
 
-                var sourceClone = new OleDbCommand($@"SELECT * FROM {quotedTableName} WHERE DIR_Number = ?", conn);
+                var dirNumberCommand = new OleDbCommand($@"SELECT * FROM {quotedTableName} WHERE DIR_Number = ?", conn);
 
                 OleDbDataReader reader = null;
 
-                using (sourceClone)
+                using (dirNumberCommand)
                 using (var cmd = new OleDbCommand(
                            $"SELECT * FROM [{tableName}] Where DIR_Number=1",
                            conn))
@@ -198,11 +198,11 @@ namespace PstSplit.ViewModels
                     {
                         token.ThrowIfCancellationRequested();
 
-                        bool value = false;
+                        bool hasRow = false;
 
                         try
                         {
-                            value = reader.Read();
+                            hasRow = reader.Read();
                         }
                         catch (Exception ex)
                         {
@@ -215,7 +215,7 @@ namespace PstSplit.ViewModels
                             yield break;
                         }
 
-                        if (!value)
+                        if (!hasRow)
                             yield break;
 
 
@@ -243,9 +243,9 @@ namespace PstSplit.ViewModels
 
                         inserted++;
                         int DIR_Number = Convert.ToInt32(reader["DIR_Number"]);
-                        sourceClone.Parameters.Clear();
-                        sourceClone.Parameters.AddWithValue("DIR_Number", DIR_Number);
-                        using var r = sourceClone.ExecuteReader();
+                        dirNumberCommand.Parameters.Clear();
+                        dirNumberCommand.Parameters.AddWithValue("DIR_Number", DIR_Number);
+                        using var r = dirNumberCommand.ExecuteReader();
                         if (r.Read())
                         {
                             if (updatedRecord)
