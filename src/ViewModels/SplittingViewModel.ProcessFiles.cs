@@ -116,8 +116,8 @@ namespace PstSplit.ViewModels
                     }
                     else if (_options.IsCSV)
                     {
-                        var databaseFolder = GetOutputDirectoryForFile(file);
-                        var outputFile = Path.Combine(databaseFolder, outputBaseName + ".csv");
+                        var outputFolder = GetOutputDirectoryForFile(file);
+                        var outputFile = Path.Combine(outputFolder, outputBaseName + ".csv");
 
                         if (File.Exists(outputFile))
                         {
