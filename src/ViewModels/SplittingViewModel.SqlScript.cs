@@ -1349,7 +1349,7 @@ public partial class SplittingViewModel : ViewModelBase
         {
             tableName = null;
 
-            // Case 1: Root itself is the array
+            // Root itself is the array
             if (element.ValueKind == JsonValueKind.Array)
             {
                 var directRows = element.EnumerateArray()
@@ -1374,7 +1374,7 @@ public partial class SplittingViewModel : ViewModelBase
                 }
             }
 
-            // Case 2: Root is object
+            // Root is object
             if (element.ValueKind == JsonValueKind.Object)
             {
                 // Direct array property first
