@@ -1136,7 +1136,7 @@ namespace PstSplit.ViewModels
             }
         }
 
-        private List<JsonElement> GetJsonRows1(
+        private List<JsonElement> GetJsonRows(
             string jsonFile)
         {
             try
