@@ -403,7 +403,7 @@ namespace PstSplit.ViewModels
 
                             foreach (JsonProperty property in item.EnumerateObject())
                             {
-                                row[property.Name] = ConvertJsonElementToObject1(property.Value);
+                                row[property.Name] = ConvertJsonElementToCellValue(property.Value);
                             }
 
                             rowAction(row);
@@ -436,7 +436,7 @@ namespace PstSplit.ViewModels
 
                                 foreach (JsonProperty child in item.EnumerateObject())
                                 {
-                                    row[child.Name] = ConvertJsonElementToObject1(child.Value);
+                                    row[child.Name] = ConvertJsonElementToCellValue(child.Value);
                                 }
 
                                 rowAction(row);
@@ -454,7 +454,7 @@ namespace PstSplit.ViewModels
 
                         foreach (JsonProperty property in root.EnumerateObject())
                         {
-                            singleRow[property.Name] = ConvertJsonElementToObject1(property.Value);
+                            singleRow[property.Name] = ConvertJsonElementToCellValue(property.Value);
                         }
 
                         if (singleRow.Count > 0)
@@ -467,7 +467,7 @@ namespace PstSplit.ViewModels
 
                     // a plain value is one row, as the DOCX row reader takes it
                     Dictionary<string, object> scalarRow = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
-                    scalarRow["Value"] = ConvertJsonElementToObject1(root);
+                    scalarRow["Value"] = ConvertJsonElementToCellValue(root);
                     rowAction(scalarRow);
                 }
             }
@@ -489,7 +489,7 @@ namespace PstSplit.ViewModels
             }
         }
 
-        private object ConvertJsonElementToObject1(JsonElement element)
+        private object ConvertJsonElementToCellValue(JsonElement element)
         {
             try
             {
