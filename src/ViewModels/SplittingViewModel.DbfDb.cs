@@ -608,7 +608,7 @@ namespace PstSplit.ViewModels
             return result;
         }
 
-        private void FlattenJsonValues(
+        private void FlattenJsonValueWithUnderscores(
             string prefix,
             object value,
             Dictionary<string, object> result)
@@ -682,7 +682,7 @@ namespace PstSplit.ViewModels
                             prefix + "_" +
                             pair.Key.ToString();
 
-                        FlattenJsonValues(
+                        FlattenJsonValueWithUnderscores(
                             childName,
                             pair.Value,
                             result);
@@ -705,7 +705,7 @@ namespace PstSplit.ViewModels
                             prefix + "_" +
                             index.ToString();
 
-                        FlattenJsonValues(
+                        FlattenJsonValueWithUnderscores(
                             childName,
                             item,
                             result);
