@@ -939,8 +939,8 @@ namespace PstSplit.ViewModels
 
                 if (string.Equals(accessType, "LONGTEXT", StringComparison.OrdinalIgnoreCase))
                 {
-                    if (value is bool boolValue2)
-                        return boolValue2 ? "true" : "false";
+                    if (value is bool boolValue)
+                        return boolValue ? "true" : "false";
 
                     return text;
                 }
