@@ -9,7 +9,6 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Text.Json;
-using static PstSplit.ViewModels.SplittingViewModel;
 
 namespace PstSplit.ViewModels
 {
