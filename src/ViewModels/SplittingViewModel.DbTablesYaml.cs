@@ -634,14 +634,14 @@ namespace PstSplit.ViewModels
 
 				try
 				{
-					using var stream = new System.IO.StreamReader(
+					using var reader = new System.IO.StreamReader(
 						jsonFile,
 						new UTF8Encoding(
 							encoderShouldEmitUTF8Identifier: false,
 							throwOnInvalidBytes: true),
 						detectEncodingFromByteOrderMarks: true);
 
-					json = stream.ReadToEnd();
+					json = reader.ReadToEnd();
 				}
 				catch (DecoderFallbackException)
 				{
