@@ -152,8 +152,6 @@ namespace PstSplit.ViewModels
 					Name = string.IsNullOrWhiteSpace(tableName) ? "Data" : tableName
 				};
 
-				var index = 0;
-
 				foreach (var item in array.EnumerateArray())
 				{
 					ThrowIfStopped();
@@ -176,8 +174,6 @@ namespace PstSplit.ViewModels
 							["JsonValue"] = ConvertJsonElementValue(item)
 						});
 					}
-
-					index++;
 				}
 
 				if (normalTable.Rows.Count > 0)
