@@ -508,7 +508,6 @@ namespace PstSplit.ViewModels
                     var convertedRows =
                         new List<List<string>>();
 
-                    // Step 1
                     foreach (var sourceRow in table.Rows)
                     {
                         ThrowIfStopped();
@@ -535,7 +534,6 @@ namespace PstSplit.ViewModels
                         continue;
                     }
                     //
-                    // Step 2
                     // Convert each row to text values.
                     //
                     foreach (var sourceRow in table.Rows)
@@ -578,7 +576,6 @@ namespace PstSplit.ViewModels
                     }
 
                     //
-                    // Step 3
                     // Compute column widths.
                     //
                     writer.WriteLine("Table: " + table.Name);
