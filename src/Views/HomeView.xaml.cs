@@ -242,7 +242,7 @@ public partial class HomeView : UserControl
 
             if (!string.IsNullOrEmpty(batchHtml))
             {
-                var encoded = HttpUtilityJsEscape(batchHtml);
+                var encoded = EncodeBase64ForScript(batchHtml);
                 try { PreviewBrowser.InvokeScript("appendPages", encoded); }
                 catch { }
             }
@@ -1019,7 +1019,7 @@ public partial class HomeView : UserControl
         }
     }
 
-    private static string HttpUtilityJsEscape(string html)
+    private static string EncodeBase64ForScript(string html)
     {
         // simple base64 encode so we can safely pass it through js
         return Convert.ToBase64String(Encoding.UTF8.GetBytes(html));
