@@ -662,9 +662,7 @@ public partial class HomeView : UserControl
     {
         try
         {
-            var doc = PreviewBrowser.Document;
-
-            dynamic document = doc;
+            dynamic document = PreviewBrowser.Document;
 
             var viewer = document?.getElementById("viewer");
 
@@ -1051,7 +1049,7 @@ public partial class HomeView : UserControl
                     $"<div class='sheet-content {activeClass}' id='sheet{index}' data-loaded='{(isActive ? "1" : "0")}'>{panelContent}</div>");
             }
 
-            var wrapper = $@"<!DOCTYPE html>
+            return $@"<!DOCTYPE html>
                 <html><head>
                 <meta charset='utf-8'>
                 <meta http-equiv='X-UA-Compatible' content='IE=edge'>
@@ -1281,8 +1279,6 @@ public partial class HomeView : UserControl
 
                 </script>
                 </body></html>";
-
-            return wrapper;
         }
         catch
         {
