@@ -12,7 +12,7 @@ namespace PstSplit.Views
             InitializeComponent();
             Title = CToolDetails.ToolTile;
             ToolName.Text = CToolDetails.ToolName + " v1.0.0.1";
-            Uri home = new Uri(CToolDetails.HomeLink.ToString());
+            Uri home = new Uri(CToolDetails.HomeLink);
             websiteLink.NavigateUri = home;
             tbWebsiteLink.Text = CToolDetails.HomeLink;
             salesLink.Text = CToolDetails.SalesLink;
