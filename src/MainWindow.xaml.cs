@@ -15,8 +15,6 @@ namespace PstSplit
         public MainWindow()
         {
             InitializeComponent();
-            this.Title = CToolDetails.ToolTile;
-
             Title = CToolDetails.ToolTile;
             UpdateLicenseStatus();
         }
