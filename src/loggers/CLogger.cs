@@ -45,8 +45,7 @@ namespace PstSplit.loggers
             try
             {
                 m_objMutex.WaitOne();
-                string text2 = " : ";
-                string value = string.Join(text2, DateTime.Now.ToString("dd MM yy HH:mm:ss"), FunName, lineNumber.ToString(), text);
+                string value = string.Join(" : ", DateTime.Now.ToString("dd MM yy HH:mm:ss"), FunName, lineNumber.ToString(), text);
                 if (string.IsNullOrEmpty(CurrentFilePath))
                 {
                     string value2 = string.Join(m_FileName, DateTime.Now.ToString("yyyyMMdd_HHmmss"), ".txt");
