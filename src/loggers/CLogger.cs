@@ -45,11 +45,11 @@ namespace PstSplit.loggers
             try
             {
                 m_objMutex.WaitOne();
-                string value = string.Join(" : ", DateTime.Now.ToString("dd MM yy HH:mm:ss"), FunName, lineNumber.ToString(), text);
+                string logLine = string.Join(" : ", DateTime.Now.ToString("dd MM yy HH:mm:ss"), FunName, lineNumber.ToString(), text);
                 if (string.IsNullOrEmpty(CurrentFilePath))
                 {
-                    string value2 = string.Join(m_FileName, DateTime.Now.ToString("yyyyMMdd_HHmmss"), ".txt");
-                    CurrentFilePath = GetLogFilePath(value2);
+                    string logFileName = string.Join(m_FileName, DateTime.Now.ToString("yyyyMMdd_HHmmss"), ".txt");
+                    CurrentFilePath = GetLogFilePath(logFileName);
                 }
 
                 FileInfo fileInfo = new FileInfo(CurrentFilePath);
@@ -60,11 +60,11 @@ namespace PstSplit.loggers
 
                 if (fileInfo.Length > m_MaxFileSize)
                 {
-                    string value3 = string.Join(m_FileName, DateTime.Now.ToString("yyyyMMdd_HHmmss"), ".txt");
-                    CurrentFilePath = GetLogFilePath(value3);
+                    string logFileName = string.Join(m_FileName, DateTime.Now.ToString("yyyyMMdd_HHmmss"), ".txt");
+                    CurrentFilePath = GetLogFilePath(logFileName);
                 }
 
-                File.AppendAllText(CurrentFilePath, Environment.NewLine + value);
+                File.AppendAllText(CurrentFilePath, Environment.NewLine + logLine);
             }
             catch (Exception)
             {
