@@ -89,11 +89,11 @@ namespace PDF_Split_and_Merge.Models
             get => _isSelectedfile;
             set
             {
-                // 1. Update the property
+                // Update the property
                 if (SetProperty(ref _isSelectedfile, value))
                 {
                     SelectionChanged?.Invoke(this, value);
-                    // 2. Propagate the check state to all children recursively
+                    // Propagate the check state to all children recursively
                     foreach (var child in Children)
                     {
                         child.IsSelected = value;
