@@ -255,7 +255,7 @@ public partial class SplittingViewModel : ViewModelBase
             {
                 var rows =
                     new List<Dictionary<string, object?>>(
-                        MdbSafeStringLength);
+                        PdfChunkRowCount);
 
                 int takenRows = 0;
 
@@ -281,7 +281,7 @@ public partial class SplittingViewModel : ViewModelBase
                     takenRows++;
 
                     if (rows.Count >=
-                        MdbSafeStringLength)
+                        PdfChunkRowCount)
                     {
                         var chunkFile =
                             Path.Combine(

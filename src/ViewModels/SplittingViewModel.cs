@@ -98,7 +98,7 @@ namespace PstSplit.ViewModels
 
         private const int AccessMaximumIdentifierLength = 64;
 
-        private const int MdbSafeStringLength = 2000;
+        private const int PdfChunkRowCount = 2000;
 
         private const int MdbSafeRowSize = 7000;
 
