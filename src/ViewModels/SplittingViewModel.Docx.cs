@@ -57,7 +57,7 @@ namespace PstSplit.ViewModels
 
                             WriteDocxParagraph(writer, Path.GetFileNameWithoutExtension(jsonFile));
 
-                            List<string> columns = GetFirstJsonObjectColumns(jsonFile);
+                            List<string> columns = GetJsonObjectColumns(jsonFile);
 
                             if (columns.Count == 0)
                             {
@@ -531,7 +531,7 @@ namespace PstSplit.ViewModels
             }
         }
 
-        private List<string> GetFirstJsonObjectColumns(string jsonFile)
+        private List<string> GetJsonObjectColumns(string jsonFile)
         {
             List<string> columns = new List<string>();
 

@@ -1027,7 +1027,7 @@ public partial class SplittingViewModel : ViewModelBase
                 Path.GetFileNameWithoutExtension(jsonFile));
 
             var columns =
-                GetFirstJsonObjectColumns(jsonFile);
+                GetJsonObjectColumns(jsonFile);
 
             if (columns.Count == 0)
             {
