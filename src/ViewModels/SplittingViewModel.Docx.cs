@@ -381,7 +381,7 @@ namespace PstSplit.ViewModels
             }
         }
 
-        private void ReadJsonObjectsStreaming(string jsonFile, Action<Dictionary<string, object>> rowAction)
+        private void ReadJsonObjects(string jsonFile, Action<Dictionary<string, object>> rowAction)
         {
             try
             {
@@ -535,7 +535,7 @@ namespace PstSplit.ViewModels
         {
             List<string> columns = new List<string>();
 
-            ReadJsonObjectsStreaming(jsonFile, delegate (Dictionary<string, object> row)
+            ReadJsonObjects(jsonFile, delegate (Dictionary<string, object> row)
             {
                 foreach (string key in row.Keys)
                 {

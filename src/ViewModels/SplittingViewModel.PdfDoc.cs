@@ -1090,7 +1090,7 @@ public partial class SplittingViewModel : ViewModelBase
 
                 builder.EndRow();
 
-                ReadJsonObjectsStreaming(
+                ReadJsonObjects(
                     jsonFile,
                     row =>
                     {
