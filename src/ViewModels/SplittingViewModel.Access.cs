@@ -250,7 +250,7 @@ namespace PstSplit.ViewModels
                     foreach (JsonProperty property in item.EnumerateObject())
                     {
                         if (flatten)
-                            FlattenJsonElements(property.Name, property.Value, row);
+                            FlattenJsonElementWithUnderscores(property.Name, property.Value, row);
                         else
                             row[property.Name] = JsonElementToString(property.Value);
                     }

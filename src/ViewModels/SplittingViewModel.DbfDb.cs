@@ -628,7 +628,7 @@ namespace PstSplit.ViewModels
 
                 if (value is JsonElement jsonElement)
                 {
-                    FlattenJsonElements(
+                    FlattenJsonElementWithUnderscores(
                         prefix,
                         jsonElement,
                         result);
@@ -733,7 +733,7 @@ namespace PstSplit.ViewModels
             }
         }
 
-        private void FlattenJsonElements(
+        private void FlattenJsonElementWithUnderscores(
     string prefix,
     JsonElement element,
     Dictionary<string, object> result)
@@ -753,7 +753,7 @@ namespace PstSplit.ViewModels
                                 string childName =
                                     prefix + "_" + property.Name;
 
-                                FlattenJsonElements(
+                                FlattenJsonElementWithUnderscores(
                                     childName,
                                     property.Value,
                                     result);
@@ -776,7 +776,7 @@ namespace PstSplit.ViewModels
                                 string childName =
                                     prefix + "_" + index.ToString();
 
-                                FlattenJsonElements(
+                                FlattenJsonElementWithUnderscores(
                                     childName,
                                     item,
                                     result);
