@@ -862,7 +862,7 @@ namespace PstSplit.ViewModels
 
                 // Convert JSON to DataTable
                 DataTable dataTable =
-                    ConvertJsonToDataTables(
+                    ConvertJsonToDataTable(
                         jsonFile,
                         json);
 
@@ -1106,7 +1106,7 @@ namespace PstSplit.ViewModels
             }
         }
 
-        private DataTable ConvertJsonToDataTables(string jsonFile, string json)
+        private DataTable ConvertJsonToDataTable(string jsonFile, string json)
         {
             try
             {

@@ -256,7 +256,7 @@ namespace PstSplit.Tests
         {
             string json = "[{\"id\": 1, \"address\": {\"city\": \"Pune\"}, \"tags\": [\"a\", \"b\"]}, {\"id\": 2, \"address\": {\"city\": \"Goa\"}}]";
 
-            var table = (DataTable)Converter.Call(Converter.Create(Path.GetTempPath()), "ConvertJsonToDataTables", "nested.json", json);
+            var table = (DataTable)Converter.Call(Converter.Create(Path.GetTempPath()), "ConvertJsonToDataTable", "nested.json", json);
 
             Assert.Equal(2, table.Rows.Count);
             Assert.Equal("Goa", table.Rows[1]["address_city"]);

@@ -73,7 +73,7 @@ namespace PstSplit.Tests
 
             var sqlite = Assert.Throws<InvalidOperationException>(() => Converter.Run("ConvertJsonToSQLite", path, ".sqlite"));
             Assert.Contains("Invalid JSON", sqlite.Message);
-            Assert.Throws<InvalidDataException>(() => Converter.Call(Converter.Create(Path.GetTempPath()), "ConvertJsonToDataTables", path, "this is not json"));
+            Assert.Throws<InvalidDataException>(() => Converter.Call(Converter.Create(Path.GetTempPath()), "ConvertJsonToDataTable", path, "this is not json"));
         }
     }
 }
