@@ -394,7 +394,7 @@ namespace PstSplit.ViewModels
 		}
 
 
-		private string GetDbTypeFromObject(List<Dictionary<string, object?>> rows, string column)
+		private string GetDbColumnType(List<Dictionary<string, object?>> rows, string column)
 		{
 			string? finalType = null;
 

@@ -1294,7 +1294,7 @@ namespace PstSplit.ViewModels
                             ThrowIfStopped();
 
                             string sqlType =
-                                GetDbTypeFromObject(
+                                GetDbColumnType(
                                     table.Rows,
                                     column);
 
